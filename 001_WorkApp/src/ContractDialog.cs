@@ -17,7 +17,7 @@ internal sealed class ContractDialog : AppForm
     {
         var choices = Work.Pdf.InvoiceTemplate.All(templates ?? []);
         Ui.BeginInit(this, c.Id == 0 ? "New contract" : c.Name, 900, 500, resizable: true);
-        var rows = new Rows(this, lwidth: 90);
+        var rows = new Rows(this, label: 90);
 
         rows.Heading("Billed to");
         var name = rows.Add("Name", Ui.NewText(text: c.Name));

@@ -99,8 +99,8 @@ sealed class DayView : ScrollableControl
         this.projects = projects.ToDictionary(p => p.Id);
         this.calendar = calendar;
         this.contract = contract;
-        this.invoiceNumbers = new Dictionary<long, string>(invoiceNumbers);
-        this.userNames = new Dictionary<long, string>(userNames);
+        this.invoiceNumbers = invoiceNumbers.ToDictionary(p => p.Key, p => p.Value);
+        this.userNames = userNames.ToDictionary(p => p.Key, p => p.Value);
         // Look the selection up again in the new list so that later comparisons against rows
         // match. If the entry is gone, the selection clears.
         SelectedEntry = keep is null ? null : entries.FirstOrDefault(e => e.Id == keep);

@@ -366,7 +366,7 @@ internal sealed class InvoicesWindow : ListWindow<Invoice>
         // the typed address and wording intact. Only success sets DialogResult, which closes it.
         ok.Click += async (_, _) =>
         {
-            string[] recipients = to.Text.Split([',', ';'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+            string[] recipients = to.Text.Split([',', ';']).Select(r => r.Trim()).Where(r => r.Length > 0).ToArray();
             if (recipients.Length == 0 || recipients.Any(r => !r.Contains('@')))
             {
                 Dialogs.Warn(dialog, "Write the address the invoice goes to.");
@@ -425,7 +425,7 @@ internal sealed class InvoicesWindow : ListWindow<Invoice>
     {
         Invoice? invoice = Selected;
         // Void asks first and is flagged dangerous because it cannot be undone.
-        if (invoice is not null && Dialogs.Confirm(this, "Void " + invoice.Number + "? It stays in the list, marked void, and its time can be invoiced again. A void invoice cannot be brought back.", danger: true))
+        if (invoice is not null && Dialogs.Confirm(this, "Void " + invoice.Number + "? It stays in the list, marked void, and its time can be invoiced again. A void invoice cannot be brought back.", warning: true))
         {
             await StatusAsync("void");
         }

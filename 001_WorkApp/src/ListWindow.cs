@@ -6,9 +6,10 @@ abstract class ListWindow<T> : AppForm where T : class
 {
     readonly ListView _list;
     /// <summary>
-    /// The flag marks buttons that stay disabled until exactly one row is selected.
+    /// The first flag marks buttons that stay disabled until exactly one row is selected; the
+    /// second is false for a button shown but never enabled (the user lacks the right).
     /// </summary>
-    readonly List<(Button, bool)> _buttons = [];   // the buttons along the right, and if one wants a row selected
+    readonly List<(Button, bool, bool)> _buttons = [];   // the buttons along the right, and if one wants a row selected
     int _buttonY = 12;
     List<T> _items = [];
 
@@ -78,7 +79,7 @@ abstract class ListWindow<T> : AppForm where T : class
 
     protected virtual System.Drawing.Color? Colour(T item) => null;
 
-    protected Button AddButton(string text, Func<Task> action, bool needsRow = false, bool allowed = true)
+    protected Button AddButton(string text, Func<Task> action, bool selectionRequired = false, bool requires = true, bool enabled = true)
     {
         // Buttons stack down the right edge in the order they are added. AddGap adds extra space
         // between groups.
@@ -86,15 +87,15 @@ abstract class ListWindow<T> : AppForm where T : class
         button.Anchor = AnchorStyles.Top | AnchorStyles.Right;
         button.Tag = action;
         button.Click += async (_, _) => await Run(button);
-        button.Visible = allowed;
+        button.Visible = requires;
         // A hidden button takes no vertical space, so the visible buttons below it move up. It
         // still stays in _buttons.
-        if (allowed)
+        if (requires)
         {
             _buttonY += 34;
         }
         Controls.Add(button);
-        _buttons.Add((button, needsRow));
+        _buttons.Add((button, selectionRequired, enabled));
         return button;
     }
 
@@ -121,11 +122,11 @@ abstract class ListWindow<T> : AppForm where T : class
     void Enable()
     {
         var selected = Selected;
-        foreach (var (button, needs) in _buttons)
+        foreach (var (button, needs, on) in _buttons)
         {
             // A button is on only when its row requirement is met and the subclass's CanUse allows
             // it.
-            button.Enabled = (!needs || selected is not null) && CanUse(button, selected);
+            button.Enabled = on && (!needs || selected is not null) && CanUse(button, selected);
         }
     }
 

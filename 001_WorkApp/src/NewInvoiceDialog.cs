@@ -148,8 +148,8 @@ sealed class NewInvoiceDialog : AppForm
         IReadOnlyList<Item> items = [];
         if (!await Dialogs.Try(this, async () =>
         {
-            entries = await _store.EntriesAsync(choice.Period.Start, choice.Period.End, contract: Contract.Id, unbilledOnly: true);
-            items = await _store.ItemsAsync(choice.Period.Start, choice.Period.End, contract: Contract.Id, unbilledOnly: true);
+            entries = await _store.EntriesAsync(choice.Period.Start, choice.Period.End, contractId: Contract.Id, uninvoicedOnly: true);
+            items = await _store.ItemsAsync(choice.Period.Start, choice.Period.End, contractId: Contract.Id, uninvoicedOnly: true);
         }))
         {
             return;

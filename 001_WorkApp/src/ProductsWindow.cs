@@ -21,8 +21,8 @@ internal sealed class ProductsWindow : ListWindow<Product>
         // Without the right, the three buttons are shown but disabled, so the list stays readable.
         var edit = store.Can("projects.manage");
         AddButton("Add...", () => EditAsync(null), enabled: edit);
-        AddButton("Change...", () => EditAsync(Selected), selectOnly: true, enabled: edit);
-        AddButton("Delete", DeleteAsync, selectOnly: true, enabled: edit);
+        AddButton("Change...", () => EditAsync(Selected), selectionRequired: true, enabled: edit);
+        AddButton("Delete", DeleteAsync, selectionRequired: true, enabled: edit);
         Done();
     }
 

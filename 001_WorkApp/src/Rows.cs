@@ -9,10 +9,10 @@ internal sealed class Rows
     private readonly int labelWidth;
     private readonly int left;
 
-    public Rows(Control parent, int labelWidth = 130, int left = 14)
+    public Rows(Control parent, int label = 130, int left = 14)
     {
         this.parent = parent;
-        this.labelWidth = labelWidth;
+        this.labelWidth = label;
         this.left = left;
     }
 
@@ -48,12 +48,12 @@ internal sealed class Rows
         return box;
     }
 
-    public void Note(string text, int height = 34, int width = 0)
+    public void Note(string text, int height = 34, int margin = 0)
     {
         // The default fills the column from the left margin to the right one; a number
         // means that many pixels, for an explanation that reads as a caption against
         // the title rather than across the whole form.
-        parent.Controls.Add(Ui.NewNote(text, left, Y, width > 0 ? width : parent.ClientSize.Width - 2 * left, height));
+        parent.Controls.Add(Ui.NewNote(text, left, Y, margin > 0 ? margin : parent.ClientSize.Width - 2 * left, height));
         Y += height + 6;
     }
 

@@ -270,8 +270,8 @@ sealed partial class SimpleView : Panel {
         // A single contract's currency wins over the one passed in; with no contract the passed
         // one is used for all lines.
         _currency = contract?.Currency ?? currency;
-        _invoiceNumbers = new(invoiceNumbers);
-        _userNames = new(userNames);
+        _invoiceNumbers = invoiceNumbers.ToDictionary(p => p.Key, p => p.Value);
+        _userNames = userNames.ToDictionary(p => p.Key, p => p.Value);
         _mayWrite = mayWrite;
         _label.Text = fixedPrice ? "Add an item:" : "Add a service:";
         _list.Text = fixedPrice ? "Products..." : "Services...";

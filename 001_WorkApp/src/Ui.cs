@@ -130,7 +130,7 @@ internal static partial class Ui
 
     /// Apply the shared look and place a form. `dialog` gives it a fixed border, no
     /// maximise box and keeps it off the taskbar; the main window passes false.
-    public static void BeginInit(Form form, string title, int width, int height, bool dialog = true)
+    public static void BeginInit(Form form, string title, int width, int height, bool dialog = true, bool resizable = false)
     {
         // Layout is suspended until EndInit, so controls added in between are laid out once.
         form.SuspendLayout();
@@ -149,7 +149,7 @@ internal static partial class Ui
 
         if (dialog)
         {
-            form.FormBorderStyle = FormBorderStyle.FixedDialog;
+            form.FormBorderStyle = resizable ? FormBorderStyle.Sizable : FormBorderStyle.FixedDialog;
             form.MaximizeBox = false;
             form.MinimizeBox = false;
             form.ShowInTaskbar = false;
@@ -167,6 +167,10 @@ internal static partial class Ui
 
     public static TextBox NewText(int x, int y, int width, string value = "", bool password = false)
         => new() { Location = new Point(x, y), Width = width, Text = value, UseSystemPasswordChar = password };
+
+    /// A text box for <see cref="Rows.Add"/>, which places it; a password or a secret is not shown.
+    public static TextBox NewText(string text = "", bool password = false, bool secret = false)
+        => new() { Text = text, UseSystemPasswordChar = password || secret };
 
     public static Button NewButton(string text, int x, int y, int width = 88, DialogResult result = DialogResult.None)
         => new() { Text = text, Location = new Point(x, y), Size = new Size(width, 28), DialogResult = result };
@@ -197,8 +201,8 @@ internal static partial class Ui
         => new() { Text = text, Location = new Point(x, y), Size = new Size(width, height), ForeColor = Muted };
 
     /// Attribute 20 asks DWM for a dark or a light title bar.
-    [LibraryImport("dwmapi.dll")]
-    private static partial int DwmSetWindowAttribute(IntPtr window, int attribute, ref int value, int size);
+    // No DWM under X11 (Mono): the title bar stays as it is.
+    private static int DwmSetWindowAttribute(IntPtr window, int attribute, ref int value, int size) => 0;
 
     public static void TitleBar(Form form)
     {

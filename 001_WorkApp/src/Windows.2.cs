@@ -1,4 +1,3 @@
-using Work.Display;
 using Work.Storage;
 using System;
 using System.Collections.Generic;
@@ -18,9 +17,9 @@ namespace Work.App;
 /// <summary>A read-only window showing one invoice's pages, as they will print.</summary>
 internal sealed class InvoicePreviewWindow : AppForm
 {
-    public InvoicePreviewWindow(string title, Invoice invoice, InvoiceData data, InvoiceTemplate template, Action? save)
+    public InvoicePreviewWindow(string title, Invoice invoice, InvoiceData data, InvoiceTemplate template, Action? save = null)
     {
-        Ui.BeginInit(this, title, 760, 880, resize: false);
+        Ui.BeginInit(this, title, 760, 880, resizable: false);
         MinimizeBox = false;
         ShowInTaskbar = false;
         var preview = new PagePreview { Dock = DockStyle.Fill };
@@ -69,7 +68,7 @@ internal sealed class InvoiceSummaryDialog : AppForm
     public InvoiceSummaryDialog(IWorkStore store, Invoice invoice, Contract? contract,
         Func<RepositoryLog> repositories)
     {
-        Ui.BeginInit(this, "Summary of " + invoice.Number, 640, 470, resize: true);
+        Ui.BeginInit(this, "Summary of " + invoice.Number, 640, 470, resizable: true);
         InvoiceData data = InvoiceData.FromJson(invoice.Data);
         var rows = new Rows(this, 0, 14);
         rows.Note("What the work of the period achieved, in a few paragraphs for the client. It is printed "
@@ -200,7 +199,6 @@ internal sealed class RepositoryChangesWindow : AppForm
     protected override async void OnShown(EventArgs e)
     {
         base.OnShown(e);
-        Content.AddRange([_list, _state]);
         _state.Text = "Showing what is already in the local clones; checking the remotes for what they have...";
         // The window is already showing the local state; this fetch then updates it from the
         // remotes.

@@ -29,10 +29,10 @@ sealed class HolidaysWindow : ListWindow<Holiday>
     AddGap();
     AddGap();
     // Editing buttons stay disabled after loading unless the user holds holidays.manage.
-    AddButton("Add...", AddAsync, enableAfterLoad: edit);
-    AddButton("Delete", DeleteAsync, selectionRequired: true, enableAfterLoad: edit);
+    AddButton("Add...", AddAsync, enabled: edit);
+    AddButton("Delete", DeleteAsync, selectionRequired: true, enabled: edit);
     AddGap();
-    AddButton("Add Canada's", AddCanadianAsync, enableAfterLoad: edit);
+    AddButton("Add Canada's", AddCanadianAsync, enabled: edit);
     Controls.Add(Ui.NewNote("Adds the statutory holidays most provinces keep, for the year shown; remove the ones that are not yours.",
       ClientSize.Width - 140, 200, 128, 110));
     // Anchors the note just added so it stays beside the year box when the window is resized.
@@ -124,7 +124,7 @@ sealed class UsersWindow : ListWindow<User>
     var start = user ?? new User { Role = "worker" };
     using var dialog = new AppForm();
     Ui.BeginInit(dialog, user is null ? "New user" : user.Name, 460, 290);
-    var rows = new Rows(dialog, top: 90);
+    var rows = new Rows(dialog) { Y = 90 };
     var name = rows.Add<TextBox>("Name", Ui.NewText(text: start.Name), 330);
     var email = rows.Add<TextBox>("E-mail", Ui.NewText(text: start.Email), 330);
     var role = rows.Add<ComboBox>("Role", new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList }, 330);

@@ -1,5 +1,5 @@
 using System.Text.Json;
-using Strongthium.Licensing;
+using Welradex.Licensing;
 
 namespace Work.Licensing;
 
@@ -112,6 +112,33 @@ public sealed class LicenseManager
                 throw error;
             }
             return Current;
+        }
+        finally
+        {
+            _busy.Release();
+        }
+    }
+
+    /// <summary>
+    /// Gives the licence back: the server frees this computer's seat, and the licence is removed from the
+    /// folder, so the next start asks for one. A refusal is thrown and leaves the licence as it is.
+    /// </summary>
+    public async Task DeactivateAsync(CancellationToken cancellationToken = default)
+    {
+        await _busy.WaitAsync(cancellationToken).ConfigureAwait(false);
+        try
+        {
+            var license = AppLicense.Load(Directory, _identity, _clock());
+            if (license.Stored is { } stored)
+            {
+                using var client = WorkLicensing.Client();
+                await client.DeactivateAsync(stored.ActivationId, stored.ActivationSecret, license.Fingerprint,
+                    cancellationToken).ConfigureAwait(false);
+                AppLicense.Remove(Directory);
+                LicenseCheckState.Delete(Directory);
+                _log("license given back: activation " + stored.ActivationId);
+            }
+            Replace();
         }
         finally
         {

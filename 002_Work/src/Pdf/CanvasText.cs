@@ -19,8 +19,8 @@ public static class CanvasText
 
     /// <summary>Right edge at <paramref name="x"/> — so a figure lines up with the one above it.</summary>
     public static void TextRight(this IPageCanvas canvas, float x, float y, string text,
-        float size, bool bold = false, Rgb? color = null, int? page = null) =>
-        canvas.Text(x - canvas.Measure(text, size, bold), y, text, size, bold, color, page);
+        float size, bool bold = false, Rgb? color = null, int? onPage = null) =>
+        canvas.Text(x - canvas.Measure(text, size, bold), y, text, size, bold, color, onPage);
 
     /// <summary>Centred on <paramref name="x"/>.</summary>
     public static void TextCentered(this IPageCanvas canvas, float x, float y, string text,

@@ -182,7 +182,7 @@ internal sealed class GitHubReader(HttpClient http, Uri api, string token)
 		}
 		foreach (string line in lines.SelectMany(value => value.Split(',')))
 		{
-			string[] parts = line.Split(';', StringSplitOptions.TrimEntries);
+			string[] parts = line.Split(';').Select(p => p.Trim()).ToArray();
 			// Spaces are stripped before comparing, so rel = "next" and rel="next" both match. The
 			// comparison ignores case.
 			if (parts.Length > 1 && parts[0].StartsWith('<') && parts[0].EndsWith('>') && parts.Skip(1).Any(part => part.Replace(" ", "").Equals("rel=\"next\"", StringComparison.OrdinalIgnoreCase)))

@@ -76,7 +76,7 @@ internal sealed class GitReader
 		// a commit reachable from several branches is listed once, with every branch it was found on
 		var seen = new Dictionary<string, (Commit Commit, SortedSet<string> Branches)>(StringComparer.Ordinal);
 
-		foreach (string reference in listed.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+		foreach (string reference in listed.Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0))
 		{
 			// Every listed reference starts with refPrefix, as for-each-ref was given that prefix,
 			// so cutting it off leaves the branch name.
@@ -488,7 +488,7 @@ internal sealed class GitReader
 	{
 		static bool Marked(string line) => line.StartsWith("fatal:", StringComparison.Ordinal) || line.StartsWith("error:", StringComparison.Ordinal);
 
-		var lines = error.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Where(line => !line.StartsWith("warning:", StringComparison.Ordinal)).ToList();
+		var lines = error.Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0).Where(line => !line.StartsWith("warning:", StringComparison.Ordinal)).ToList();
 		int index = lines.FindIndex(Marked);
 		// "Could not read from remote repository" is general, so an unmarked line before it, which
 		// usually names the cause, is shown instead.

@@ -64,7 +64,7 @@ public interface IWorkStore : IDisposable
     /// Matches by exact, case-sensitive string equality against the list; an empty list grants
     /// nothing.
     /// </summary>
-    public bool Can(string permission) => Permissions.Contains(permission);
+    bool Can(string permission);
 
     // ---- users -------------------------------------------------------------------------------
     Task<IReadOnlyList<User>> UsersAsync();

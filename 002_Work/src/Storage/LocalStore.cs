@@ -46,6 +46,7 @@ public sealed class LocalStore : IWorkStore, IDisposable
     public User CurrentUser { get; }
     public IReadOnlyList<string> Permissions => Model.Permissions.All;
     public string Where => "This computer";
+    public bool Can(string permission) => Permissions.Contains(permission);
 
     // ---- schema, and moving the data to a server -------------------------------------
 
@@ -635,7 +636,7 @@ WHERE id=$id
             ? Query("SELECT * FROM invoices ORDER BY issue_date DESC, id DESC", ReadInvoice)
             : Query("SELECT * FROM invoices WHERE contract_id=$c ORDER BY issue_date DESC, id DESC", ReadInvoice, ("$c", contractId)));
 
-    public Task<(Invoice invoice, IReadOnlyList<long> entryIds)> InvoiceAsync(long id)
+    public Task<(Invoice Invoice, IReadOnlyList<long> EntryIds)> InvoiceAsync(long id)
     {
         var invoice = Query("SELECT * FROM invoices WHERE id=$id", ReadInvoice, ("$id", id)).SingleOrDefault()
             ?? throw new StoreException("There is no such invoice.", 404);

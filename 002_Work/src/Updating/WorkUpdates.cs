@@ -1,4 +1,4 @@
-using Strongthium.Licensing;
+using Welradex.Licensing;
 
 namespace Work.Updating;
 
@@ -315,7 +315,7 @@ public sealed class WorkUpdates : IDisposable
             if (answer.Failed)
                 _log?.Invoke("the update was not installed: " + answer.Message);
             // An answer that neither installed nor failed means the server had nothing newer.
-            return new UpdateNotice(answer.Failed ? UpdateStep.Failed : UpdateStep.NothingToInstall, answer.Manifest?.Version, answer.Message);
+            return new UpdateNotice(answer.Failed ? UpdateStep.Failed : UpdateStep.Nothing, answer.Manifest?.Version, answer.Message);
         }
         finally
         {
