@@ -32,6 +32,8 @@ internal sealed record AppSettings
     public bool AttachPeriodPicture { get; init; } = true;
     public string GitHubToken { get; init; } = "";
     public string RepositoriesFolder { get; init; } = "";
+    // GitHub's API, which the repositories on GitHub are read through.
+    public string GitHubApi { get; init; } = "https://api.github.com/";
 
     // What the window was showing, so reopening it is not starting over.
     public long ContractId { get; init; }

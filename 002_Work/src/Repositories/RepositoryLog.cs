@@ -97,6 +97,29 @@ public sealed class RepositoryLog
     }
 
     /// <summary>
+    /// The period's changes in this computer's zone, fetched one repository after another. A cancel is noticed
+    /// between repositories and then thrown; with <paramref name="keepFetched"/> the repository being fetched when
+    /// it comes runs to its end and keeps what it found, otherwise the cancel stops that fetch as well.
+    /// </summary>
+    public async Task<ChangeLog> FetchChangesAsync(Time.Period period, IEnumerable<string> repositories, bool keepFetched, CancellationToken cancellationToken, IProgress<string>? progress = null)
+    {
+        var days = PeriodOf(period.Start, period.End, TimeZoneInfo.Local);
+        var results = new List<(string Url, RepositoryCache? Cache, RepositoryProblem? Problem)>();
+        foreach (var url in Distinct(repositories))
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            results.Add(await FetchOneAsync(url, days, progress, keepFetched ? CancellationToken.None : cancellationToken));
+        }
+        return Assemble(days, results);
+    }
+
+    /// <summary>
+    /// Writes the log. Each repository's fetch is written to its cache as that fetch ends, so a cancel or a crash
+    /// loses none of it, and nothing is left to write here.
+    /// </summary>
+    public Task Save() => Task.CompletedTask;
+
+    /// <summary>
     /// Whether <paramref name="url"/> is a GitHub repository address, and which one. If it is not, <paramref name="owner"/>
     /// and <paramref name="name"/> are empty.
     /// </summary>
