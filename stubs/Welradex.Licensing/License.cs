@@ -186,10 +186,18 @@ public static class LicenseSchedule
     public static bool IsRefusal(string? code) => code is not null && Refusals.Contains(code);
 }
 
-/// <summary>The record, kept in the folder, that a licence server once accepted this computer.</summary>
+/// <summary>The record, kept in the folder, that a licence server once accepted this computer. Each line is sealed
+/// with a key from this machine's identity, so a line written by hand, or copied from another computer, is not seen.</summary>
 public static class LicenseRecord
 {
     private static string PathIn(string directory) => Path.Combine(directory, "license-record");
+
+    private static string Seal(string line)
+    {
+        using var hmac = new System.Security.Cryptography.HMACSHA256(System.Text.Encoding.UTF8.GetBytes(
+            MachineFingerprint.RawString(SystemMachineIdentity.Read(false), "license-record")));
+        return Convert.ToBase64String(hmac.ComputeHash(System.Text.Encoding.UTF8.GetBytes(line)));
+    }
 
     /// <summary>Whether the folder records an activation or a renewal the server accepted.</summary>
     public static bool Seen(string directory)
@@ -197,7 +205,8 @@ public static class LicenseRecord
         try
         {
             return File.Exists(PathIn(directory)) && File.ReadAllLines(PathIn(directory)).Select(l => l.Split('\t'))
-                .Any(p => p.Length == 2 && p[0].Length > 0 && DateTimeOffset.TryParse(p[1], null, System.Globalization.DateTimeStyles.RoundtripKind, out _));
+                .Any(p => p.Length == 3 && p[0].Length > 0 && DateTimeOffset.TryParse(p[1], null, System.Globalization.DateTimeStyles.RoundtripKind, out _)
+                    && p[2] == Seal(p[0] + "\t" + p[1]));
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
@@ -209,7 +218,8 @@ public static class LicenseRecord
     public static void Note(string directory, string product, DateTimeOffset when)
     {
         Directory.CreateDirectory(directory);
-        File.AppendAllText(PathIn(directory), product + "\t" + when.ToString("o") + "\n");
+        string line = product + "\t" + when.ToString("o");
+        File.AppendAllText(PathIn(directory), line + "\t" + Seal(line) + "\n");
     }
 }
 

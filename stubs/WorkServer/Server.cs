@@ -34,7 +34,7 @@ public static class Program
             Thread.Sleep(Timeout.Infinite);
             return 0;
         }
-        catch (Exception e) when (e is StoreException or HttpListenerException)
+        catch (Exception e) when (e is StoreException or HttpListenerException or System.Net.Sockets.SocketException)
         {
             Console.Error.WriteLine(e.Message);
             return 1;

@@ -323,7 +323,7 @@ public sealed class ApiStore : IWorkStore, IDisposable
             ["project_id"] = input.ProjectId,
             ["start"] = TimeSplit.Moment(input.Start),
             ["end"] = TimeSplit.Moment(input.End),
-            ["description"] = input.Description.Trim(),
+            ["description"] = input.Description?.Trim() ?? "",
         };
         // user_id is sent only when given; when it is absent, the choice of user is left to the
         // server.
@@ -435,7 +435,7 @@ public sealed class ApiStore : IWorkStore, IDisposable
     public async Task<Invoice> SetInvoiceStatusAsync(long id, string status) =>
         One<Invoice>(await Call(HttpMethod.Put, $"invoices/{id}", new JsonObject { ["status"] = status }), "invoice");
 
-    public async Task<Invoice> SetInvoiceSummaryAsync(long id, string summary) =>
+    public async Task<Invoice> SetInvoiceSummaryAsync(long id, string? summary) =>
         One<Invoice>(await Call(HttpMethod.Put, $"invoices/{id}", new JsonObject { ["summary"] = summary }), "invoice");
 
     public async Task DeleteInvoiceAsync(long id) => await Call(HttpMethod.Delete, $"invoices/{id}");
