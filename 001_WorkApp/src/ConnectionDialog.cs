@@ -52,14 +52,14 @@ internal sealed class ConnectionDialog : AppForm
         _email = rows.Add("E-mail", Ui.NewText(text: settings.ServerEmail), 360);
         _password = rows.Add("Password", Ui.NewText(password: true), 200);
         rows.Note("The address its administrator gave: https://example.com/work/. Time, contracts and invoices are then shared with its other users, each with what their role allows.", 46, 470);
-        _status = Ui.NewNote(problem ?? "", 14, rows.Y, 490, 34);
+        _status = Ui.NewNote(problem ?? "", 14, rows.Y, 490, 50);
         _status.ForeColor = Ui.Bad;
         Controls.Add(_status);
 
         _local.CheckedChanged += (_, _) => Enable();
         Enable();
 
-        var (ok, _) = Ui.OkCancel(this, "Open", rows.Y + 40);
+        var (ok, _) = Ui.OkCancel(this, "Open", rows.Y + 56);
         // The dialog closes only once the data has been opened.
         ok.DialogResult = DialogResult.None;
         // Signing in waits on the network; say so, and do not let it be started twice.

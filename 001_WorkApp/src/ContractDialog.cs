@@ -23,7 +23,7 @@ internal sealed class ContractDialog : AppForm
         var name = rows.Add("Name", Ui.NewText(text: c.Name));
         var contact = rows.Add("Contact", Ui.NewText(text: c.Contact));
         var email = rows.Add("E-mail", Ui.NewText(text: c.Email));
-        rows.Note("Where its invoices are sent. Several addresses: separate them with commas.");
+        rows.Note("Where its invoices are sent. Several addresses: separate them with commas.", margin: 380);
         // The model keeps bare "\n" line breaks; the text box needs "\r\n", and the save converts
         // them back.
         var address = rows.Add("Address", new TextBox
@@ -39,7 +39,7 @@ internal sealed class ContractDialog : AppForm
             ScrollBars = ScrollBars.Vertical,
             Text = c.InvoiceNotes.Replace("\n", "\r\n", StringComparison.Ordinal)
         }, height: 80);
-        rows.Note("Printed on each of its invoices: a purchase order, how to pay.", 30);
+        rows.Note("Printed on each of its invoices: a purchase order, how to pay.", 30, 380);
         var active = rows.Check("Active (new time can be logged to it)", c.Active);
 
         var billing = new Rows(this, 110, 410);
@@ -110,17 +110,17 @@ internal sealed class ContractDialog : AppForm
             days.Add(box);
         }
         billing.Y += 30;
-        billing.Note("The workdays and the hours a day make the hours a period has available; the holidays are left out.");
+        billing.Note("The workdays and the hours a day make the hours a period has available; the holidays are left out.", margin: 476);
 
         var template = billing.Add("Invoice look", new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList }, 260);
         template.Items.AddRange(choices.Select(t => (object)t.Name).ToArray());
         template.SelectedIndex = Math.Max(0, choices.ToList().FindIndex(t =>
             t.Id == (c.InvoiceTemplate.Length == 0 ? "standard" : c.InvoiceTemplate)));
-        billing.Note("The template of its invoices, made in Invoices, Invoice designer.", 20);
+        billing.Note("The template of its invoices, made in Invoices, Invoice designer.", 20, 476);
         var method = billing.Add("Opens in", new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList }, 260);
         method.Items.AddRange(InvoiceMethods.All.Select(InvoiceMethods.Describe).ToArray());
         method.SelectedIndex = Math.Max(0, InvoiceMethods.All.ToList().IndexOf(c.InvoiceMethod));
-        billing.Note("The view the window shows it in, as the switch at the top chooses it. Its invoices bill the time, the services and the items alike.");
+        billing.Note("The view the window shows it in, as the switch at the top chooses it. Its invoices bill the time, the services and the items alike.", margin: 476);
         var repositories = billing.Add("Repositories", new TextBox
         {
             Multiline = true,
@@ -129,7 +129,7 @@ internal sealed class ContractDialog : AppForm
             WordWrap = false,
             Text = string.Join("\r\n", c.Repositories)
         }, 260, 70);
-        billing.Note("One a line: the git repositories of the work, https://github.com/owner/repo or any git address. Their changes are shown on its invoices.", 52);
+        billing.Note("One a line: the git repositories of the work, https://github.com/owner/repo or any git address. Their changes are shown on its invoices.", 52, 476);
 
         var (ok, _) = Ui.OkCancel(this, "Save", Math.Max(rows.Y, billing.Y));
         ok.Visible = canSave;

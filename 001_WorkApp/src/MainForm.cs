@@ -242,7 +242,7 @@ internal sealed class MainForm : AppForm
         {
             _contracts = await Store.ContractsAsync();
             _projects = await Store.ProjectsAsync();
-            _users = Store.Can(Permissions.UsersManage) ? await Store.UsersAsync()
+            _users = Store.Can(Permissions.UsersManage) || Store.Can(Permissions.EntriesReadAll) ? await Store.UsersAsync()
                 : Store.CurrentUser is { } me ? [me] : [];
         });
         bool server = Store is ApiStore;
@@ -260,6 +260,8 @@ internal sealed class MainForm : AppForm
         _user.Items.AddRange(_users.Select(u => (object)new EntryDialog.UserChoice(u.Id, u.Name)).ToArray());
         _user.SelectedItem = _user.Items.Cast<EntryDialog.UserChoice>().FirstOrDefault(u => u.Id == Settings.ShowUserId) ?? _user.Items[0];
         _user.Visible = server && Store.Can(Permissions.EntriesReadAll);
+        // A user no longer there (or of another store) is not filtered by unseen.
+        Settings = Settings with { ShowUserId = server && Store.Can(Permissions.EntriesReadAll) ? ((EntryDialog.UserChoice)_user.SelectedItem).Id : 0 };
         _filling = false;
         Settings = Settings with { ContractId = ShownContract?.Id ?? 0 };
         _shown = PeriodOf(Clock.Today);

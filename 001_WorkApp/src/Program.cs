@@ -16,6 +16,9 @@ internal static class Program
     {
         Directory.CreateDirectory(DataDirectory);
         var license = new LicenseManager(DataDirectory);
+        // A Windows program has no console of its own: the answers go to the one it was started from.
+        if ((args.Contains("--activate") || args.Contains("--license-status")) && Environment.OSVersion.Platform == PlatformID.Win32NT)
+            AttachConsole(-1);
         if (args.Contains("--activate")) return Activate(license, Value(args, "--email"), Value(args, "--license-key"));
         if (args.Contains("--license-status")) return Status(license, args.Contains("--refresh"));
         Application.EnableVisualStyles();
@@ -62,7 +65,11 @@ internal static class Program
         using var dialog = new ConnectionDialog(directory, settings, license, problem);
         if (dialog.ShowDialog() != DialogResult.OK) return (null, settings);
         dialog.Settings.Save(directory);
-        OfferMoveAsync(null, dialog.Store, directory).GetAwaiter().GetResult();
+        // No message loop runs yet, and the dialog left the window context behind: blocking on the move would
+        // wait forever for its continuations, so they are pumped here.
+        var move = OfferMoveAsync(null, dialog.Store, directory);
+        while (!move.IsCompleted) { Application.DoEvents(); Thread.Sleep(10); }
+        move.GetAwaiter().GetResult();
         return (dialog.Store, dialog.Settings);
     }
 
@@ -107,7 +114,12 @@ internal static class Program
         int status = 0;
         if (refresh)
         {
-            try { license.RefreshAsync().GetAwaiter().GetResult(); }
+            bool had = license.Current.Licensed;
+            try
+            {
+                if (had && !license.RefreshAsync().GetAwaiter().GetResult().Licensed)
+                    Console.WriteLine("The license server no longer licenses this computer: its license was removed.");
+            }
             catch (LicenseException e)
             {
                 Console.Error.WriteLine("The license could not be checked: " + e.Message + (WorkLicensing.Advice(e.Code) is { } advice ? " " + advice : ""));
@@ -120,9 +132,12 @@ internal static class Program
             : license.MayRun ? "none activated; the free license applies" : "none activated; the next start asks for one"));
         if (current.Signed is { } signed) Console.WriteLine($"Activation {signed.ActivationId}, valid until {signed.Expiry:yyyy-MM-dd HH:mm} UTC");
         var check = license.CheckState;
-        Console.WriteLine($"Last check: {check.LastSuccess?.ToString("yyyy-MM-dd HH:mm") ?? "never"}; next: {check.Due?.ToString("yyyy-MM-dd HH:mm") ?? "-"}");
+        Console.WriteLine($"Last check: {check.LastSuccess?.ToString("yyyy-MM-dd HH:mm") ?? "never"}; next: {check.Due?.ToString("yyyy-MM-dd HH:mm") ?? (current.Licensed ? "at the next start" : "-")}");
         return status;
     }
+
+    [System.Runtime.InteropServices.DllImport("kernel32.dll")]
+    private static extern bool AttachConsole(int processId);
 
     private static string? Value(string[] args, string name)
     {

@@ -16,6 +16,8 @@ sealed partial class SimpleView {
         if (item.IsFixed) {
             // A fixed-price line's name is its own, typed in the cell.
             if (row.Cells[ItemColumn] is not DataGridViewTextBoxCell) row.Cells[ItemColumn] = new DataGridViewTextBoxCell();
+            // Mono's setter inserts the cell rather than replacing it: the one pushed along goes.
+            if (row.Cells.Count > _grid.Columns.Count) row.Cells.RemoveAt(ItemColumn + 1);
         } else if (row.Cells[ItemColumn] is DataGridViewComboBoxCell names) {
             // A service no longer in the list still shows its name.
             names.Items.Clear();

@@ -103,7 +103,7 @@ sealed class UsersWindow : ListWindow<User>
   readonly IWorkStore _store;
 
   public UsersWindow(IWorkStore store)
-    : base("Users", 760, 420, [("Name", 180), ("E-mail", 220), ("Role", 200), ("", 70)])
+    : base("Users", 760, 420, [("Name", 160), ("E-mail", 210), ("Role", 130), ("", 70)])
   {
     _store = store;
     AddButton("Add...", () => EditAsync(null));
@@ -124,7 +124,7 @@ sealed class UsersWindow : ListWindow<User>
     var start = user ?? new User { Role = "worker" };
     using var dialog = new AppForm();
     Ui.BeginInit(dialog, user is null ? "New user" : user.Name, 460, 290);
-    var rows = new Rows(dialog) { Y = 90 };
+    var rows = new Rows(dialog);
     var name = rows.Add<TextBox>("Name", Ui.NewText(text: start.Name), 330);
     var email = rows.Add<TextBox>("E-mail", Ui.NewText(text: start.Email), 330);
     var role = rows.Add<ComboBox>("Role", new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList }, 330);

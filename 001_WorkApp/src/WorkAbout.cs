@@ -85,10 +85,12 @@ internal sealed class WorkAbout : IAboutHost
     /// <inheritdoc />
     public async Task<string> CheckLicenseAsync()
     {
+        bool had = lk.License.Current.Licensed;
         // Rethrows with the same code, adding any advice for that code to the message.
         try { await lk.License.RefreshAsync(); }
         catch (LicenseException ex) { throw new LicenseException(ex.Code, Words(ex)); }
-        return lk.License.Current.Valid ? "The license was renewed." : "The license server no longer licenses this computer: the free license applies.";
+        return !had && !lk.License.Current.Licensed ? "No license is activated on this computer: there is nothing to check."
+            : lk.License.Current.Valid ? "The license was renewed." : "The license server no longer licenses this computer: the free license applies.";
     }
 
     /// <inheritdoc />
@@ -97,8 +99,10 @@ internal sealed class WorkAbout : IAboutHost
     /// <inheritdoc />
     public async Task<string> DeactivateAsync()
     {
+        bool had = lk.License.Current.Licensed;
         try { await lk.License.DeactivateAsync(); }
         catch (LicenseException ex) { throw new LicenseException(ex.Code, Words(ex)); }
+        if (!had) return "No license is activated on this computer: there is nothing to give back.";
         return "The license was given back. The next start asks for a license.";
     }
 
@@ -124,7 +128,12 @@ internal sealed class WorkAbout : IAboutHost
     }
 
     /// <inheritdoc />
-    public Task<string> CheckForUpdatesAsync(IWin32Window owner) => lk.CheckForUpdatesAsync(owner);
+    public async Task<string> CheckForUpdatesAsync(IWin32Window owner)
+    {
+        // The updater's answers are written to follow a colon in the log: shown alone, they start a sentence.
+        string answer = await lk.CheckForUpdatesAsync(owner);
+        return answer.Length == 0 ? answer : char.ToUpperInvariant(answer[0]) + answer[1..];
+    }
 
     /// <inheritdoc />
     public IReadOnlyList<AboutDocument> Documents { get; }
@@ -134,7 +143,7 @@ internal sealed class WorkAbout : IAboutHost
         Products.Get("work"), KeyPrefix, null, true,
         async (email, key, cancel) =>
         {
-            try { await license.ActivateAsync(email, key, null, cancel); }
+            try { await license.ActivateAsync(email, key, "", cancel); }
             catch (LicenseException ex) { throw new LicenseException(ex.Code, Words(ex)); }
         },
         first, null, null);

@@ -136,5 +136,7 @@ public sealed class TextWindow : Form
         });
         Controls.Add(close);
         CancelButton = close;
+        // The text is read, not edited: nothing in it starts selected.
+        ActiveControl = close;
     }
 }

@@ -38,8 +38,8 @@ public sealed class ActivationWindow : Form
         this.key = Put(new TextBox { Name = "key", Text = key ?? "" }, 110, y, 350);
         Put(new Label { Text = "License key" }, 14, y + 3, 90);
         Put(new Label { Text = "It starts with " + keyPrefix + ".", ForeColor = Color.Gray }, 110, y + 26, 350);
-        this.message = Put(new Label { Name = "message", Text = message ?? "", ForeColor = Color.FromArgb(192, 57, 43) }, 14, y + 50, 450, 48);
-        y += 104;
+        this.message = Put(new Label { Name = "message", Text = message ?? "", ForeColor = Color.FromArgb(192, 57, 43) }, 14, y + 50, 450, 64);
+        y += 120;
         ok = Put(new Button { Name = "ok", Text = "Activate" }, 276, y, 88, 28);
         Button cancel = Put(new Button { Name = "cancel", Text = "Cancel", DialogResult = DialogResult.Cancel }, 372, y, 88, 28);
         ok.Click += async (_, _) => await ActivateAsync();

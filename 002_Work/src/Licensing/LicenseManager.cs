@@ -121,7 +121,8 @@ public sealed class LicenseManager
 
     /// <summary>
     /// Gives the licence back: the server frees this computer's seat, and the licence is removed from the
-    /// folder, so the next start asks for one. A refusal is thrown and leaves the licence as it is.
+    /// folder, so the next start asks for one. An answer that the server no longer licenses this computer
+    /// removes it too (as a check-in's does); any other refusal is thrown and leaves the licence as it is.
     /// </summary>
     public async Task DeactivateAsync(CancellationToken cancellationToken = default)
     {
@@ -132,8 +133,16 @@ public sealed class LicenseManager
             if (license.Stored is { } stored)
             {
                 using var client = WorkLicensing.Client();
-                await client.DeactivateAsync(stored.ActivationId, stored.ActivationSecret, license.Fingerprint,
-                    cancellationToken).ConfigureAwait(false);
+                try
+                {
+                    await client.DeactivateAsync(stored.ActivationId, stored.ActivationSecret, license.Fingerprint,
+                        cancellationToken).ConfigureAwait(false);
+                }
+                catch (LicenseException error) when (LicenseSchedule.IsRefusal(error.Code))
+                {
+                    // The server holds no seat for it any more, so there is nothing left to give back there.
+                    _log($"the license server no longer licenses this computer ({error.Message})");
+                }
                 AppLicense.Remove(Directory);
                 LicenseCheckState.Delete(Directory);
                 _log("license given back: activation " + stored.ActivationId);
