@@ -18,8 +18,8 @@ internal sealed class ContractsWindow : ListWindow<Contract>
         AddButton("Add...", () => EditAsync(null), false, requires: canManage);
         // Everyone may open a contract; without the permission the dialog hides its Save button,
         // so this shows details only.
-        AddButton(canManage ? "Change..." : "Details...", () => EditAsync(Selected));
-        AddButton("Delete", DeleteAsync, requires: canManage);
+        AddButton(canManage ? "Change..." : "Details...", () => EditAsync(Selected), true);
+        AddButton("Delete", DeleteAsync, true, requires: canManage);
         Done();
     }
 
