@@ -120,6 +120,7 @@ internal sealed class InvoiceDesignerWindow : AppForm
         };
         preview.Click += (_, _) =>
         {
+            _labels.EndEdit();
             if (_list.SelectedIndex < 0) return;
             var template = _templates[_list.SelectedIndex];
             var (invoice, data) = Sample(_business);
@@ -268,7 +269,7 @@ internal sealed class InvoiceDesignerWindow : AppForm
         }
     }
 
-    internal static string Logo(string file)
+    private static string Logo(string file)
     {
         using var source = Image.FromFile(file);
         float scale = Math.Min(1f, 600f / source.Width);
@@ -283,6 +284,7 @@ internal sealed class InvoiceDesignerWindow : AppForm
 
     private async Task SaveAsync()
     {
+        _labels.EndEdit();
         if (_templates.Any(t => t.Name.Length == 0))
         {
             Dialogs.Warn(this, "Give each template a name: contracts choose them by it.");

@@ -463,10 +463,10 @@ internal sealed class InvoiceMailDialog : AppForm
     {
         InvoiceData data = InvoiceData.FromJson(invoice.Data);
         Ui.BeginInit(this, "E-mail " + invoice.Number, 560, 380, resizable: true);
-        Rows rows = new(this);
+        Rows rows = new(this, 64);
         // The contract's own e-mail is preferred, with the billing address stored in the invoice
         // as the fallback.
-        To = rows.Add("To", Ui.NewText(text: contract?.Email ?? data.BillTo.Email), 460);
+        To = rows.Add("To", Ui.NewText(text: contract?.Email is { Length: > 0 } email ? email : data.BillTo.Email), 460);
         Subject = rows.Add("Subject", Ui.NewText(text: Fill(settings.MailSubject, invoice, contract, data)), 460);
         Body = rows.Add("Message", new TextBox { Multiline = true, AcceptsReturn = true, ScrollBars = ScrollBars.Vertical, Text = Fill(settings.MailBody, invoice, contract, data) }, 460, 190);
         // The note names the attachment and any BCC copy so the sender sees who receives the mail.

@@ -62,7 +62,7 @@ internal sealed class ScreenCanvas : IPageCanvas, IDisposable
         Page(page).Add(g =>
         {
             using var font = new Font(Font == PdfFont.Courier ? "Courier New" : "Arial",
-                size, bold ? FontStyle.Bold : FontStyle.Regular, GraphicsUnit.Point);
+                size, bold ? FontStyle.Bold : FontStyle.Regular, GraphicsUnit.Pixel);
             using var brush = new SolidBrush(Colour(color));
             // Shifts the text so its baseline sits at 0.76 of the size below y, whatever the real
             // font's ascent is. For example, at size 10 with an ascent ratio of 0.9, the string is
@@ -120,12 +120,10 @@ internal sealed class ScreenCanvas : IPageCanvas, IDisposable
         // At scale 2 a 612 by 792 point page becomes a 1224 by 1584 pixel bitmap; the Max keeps a
         // tiny scale from asking for a zero-sized bitmap.
         var bitmap = new Bitmap(Math.Max(1, (int)(Width * scale)), Math.Max(1, (int)(Height * scale)));
-        // Setting the DPI to 72 times the scale makes one point equal scale pixels, so the
-        // point-based drawing fills the bitmap exactly.
-        bitmap.SetResolution(72 * scale, 72 * scale);
-
         using var g = Graphics.FromImage(bitmap);
-        g.PageUnit = GraphicsUnit.Point; // document coordinates stay in PDF points
+        // One document point is scale pixels: the drawing, text included, stays in PDF points (Mono's
+        // GDI+ sets text apart from shapes under a point page unit, so a transform does it).
+        g.ScaleTransform(scale, scale);
         g.Clear(Color.White);
         g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
         g.TextRenderingHint = TextRenderingHint.AntiAliasGridFit;

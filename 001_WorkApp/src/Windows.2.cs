@@ -101,7 +101,7 @@ internal sealed class InvoiceSummaryDialog : AppForm
             /* State why the button is dead instead of leaving the summary unexplained: the repositories
                are stated on the contract, not picked here, so the way to enable it is to state them. */
             Controls.Add(Ui.NewNote("The contract lists no repositories (Manage, Contracts).", 232,
-                ClientSize.Height - 34, 200, 20));
+                ClientSize.Height - 40, 200, 32));
         }
         (Button save, _) = Ui.OkCancel(this, "Save");
         // With no dialog result the dialog stays open on Save, so a failed store call leaves the

@@ -16,7 +16,7 @@ public sealed record SmtpSettings
 	/// 465 and implicit TLS covers the relays that predate it.</summary>
 	public int Port { get; init; } = 587;
 
-	/// <c>starttls</c>, <c>ssl</c>, or <c>none</c>.
+	/// <summary><c>starttls</c>, <c>tls</c> (implicit, port 465), or <c>none</c>.</summary>
 	public string Security { get; init; } = "starttls";
 
 	/// <summary>
