@@ -14,9 +14,6 @@ using Work.Pdf;
 using Work.Storage;
 using Work.Time;
 
-// The window tests share Application, Dialogs.Headless and the message loop: one test at a time.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace Work.Tests;
 
 /// <summary>Invoices (jobs 12, 13 and 15) through their windows, on the demo data in a temporary LocalStore: a
@@ -53,36 +50,12 @@ public sealed class InvoiceTests : IDisposable
     {
         if (_smtp is { HasExited: false }) _smtp.Kill();
         _store.Dispose();
-        WindowsFormsSynchronizationContext.AutoInstall = true;
         Directory.Delete(_dir, true);
-    }
-
-    /// <summary>Where the windows' awaits come back to: this thread, when it pumps. Mono's
-    /// WindowsFormsSynchronizationContext posts to the thread that made the first one (maybe another test's), and
-    /// each new control puts one in unless AutoInstall is off.</summary>
-    private static readonly Loop Posted = new();
-
-    private static void OnThisThread()
-    {
-        WindowsFormsSynchronizationContext.AutoInstall = false;
-        SynchronizationContext.SetSynchronizationContext(Posted);
-    }
-
-    private sealed class Loop : SynchronizationContext
-    {
-        private readonly System.Collections.Concurrent.ConcurrentQueue<(SendOrPostCallback, object?)> _posted = new();
-
-        public override void Post(SendOrPostCallback d, object? state) => _posted.Enqueue((d, state));
-
-        public void Run()
-        {
-            while (_posted.TryDequeue(out var posted)) posted.Item1(posted.Item2);
-        }
     }
 
     private static void Pump(Func<bool> done)
     {
-        for (var end = DateTime.UtcNow.AddSeconds(30); !done(); Thread.Sleep(5), Application.DoEvents(), Posted.Run())
+        for (var end = DateTime.UtcNow.AddSeconds(30); !done(); Thread.Sleep(5), Application.DoEvents())
             Assert.True(DateTime.UtcNow < end, "timed out");
     }
 
@@ -121,7 +94,6 @@ public sealed class InvoiceTests : IDisposable
         using var timer = new System.Windows.Forms.Timer { Interval = 50 };
         timer.Tick += (_, _) =>
         {
-            Posted.Run();
             try { if (at < steps.Length && steps[at]()) at++; }
             catch (Exception e) { failed ??= e; }
             if ((failed is not null || DateTime.UtcNow > end) && Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal) is { } open) open.Close();
@@ -226,7 +198,6 @@ public sealed class InvoiceTests : IDisposable
     [Fact]
     public void AnInvoiceIsMadePreviewedSummarisedMailedWithItsTimeSheetAndPaid()
     {
-        OnThisThread();
         var (port, mail) = Smtp();
         var settings = new AppSettings
         {
@@ -292,7 +263,6 @@ public sealed class InvoiceTests : IDisposable
     [Fact]
     public void AVoidInvoiceStaysVoidOnlyADraftOrAVoidOneIsDeletedAndNoNumberComesTwice()
     {
-        OnThisThread();
         using var window = Invoices(new AppSettings());
         string first = Make(window);
         Button(window, "Mark sent").PerformClick();
@@ -322,7 +292,6 @@ public sealed class InvoiceTests : IDisposable
     [Fact]
     public void MailThatCannotGoKeepsTheDialogAndTheDraft()
     {
-        OnThisThread();
         using (var unset = Invoices(new AppSettings()))
         {
             Make(unset);
@@ -346,7 +315,6 @@ public sealed class InvoiceTests : IDisposable
     [Fact]
     public void ATemplateMadeInTheDesignerIsChosenForAContractAndDrawsItsInvoices()
     {
-        OnThisThread();
         using (var designer = new InvoiceDesignerWindow(_store))
         {
             designer.Show();

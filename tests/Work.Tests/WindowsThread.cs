@@ -4,6 +4,8 @@ using Xunit.Abstractions;
 using Xunit.Sdk;
 
 [assembly: TestFramework("Work.Tests.WindowsThread", "Work.Tests")]
+// The window tests share Application, Dialogs.Headless and the message loop: one test at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Work.Tests;
 
