@@ -205,7 +205,7 @@ internal sealed class MainForm : AppForm
     /// token and folder of Preferences.</summary>
     public RepositoryLog Repositories() => new(Path.Combine(DataDirectory, "repositories"),
         Secrets.Unprotect(Settings.GitHubToken), "git", new Uri(Settings.GitHubApi), null,
-        Settings.RepositoriesFolder.Length == 0 ? null : Settings.RepositoriesFolder);
+        Settings.RepositoriesFolder);
 
     protected override async void OnShown(EventArgs e)
     {

@@ -24,14 +24,7 @@ public sealed class ServerAppTests : IDisposable
     public ServerAppTests()
     {
         Dialogs.Headless = true;
-        Directory.CreateDirectory(_folder);
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        _server = new Server(Path.Combine(_folder, "server.db"), "admin@example.com", Password);
-        _server.Start(port);
-        _address = ApiStore.Normalize($"http://127.0.0.1:{port}");
+        (_server, _address) = ServerTests.Start(_folder);
         _admin = Wait(Task.Run(() => ApiStore.SignInAsync(_address, "admin@example.com", Password)));
     }
 

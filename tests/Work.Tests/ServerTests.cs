@@ -20,14 +20,20 @@ public sealed class ServerTests : IDisposable
 
     public ServerTests()
     {
-        Directory.CreateDirectory(_folder);
+        (_server, _address) = Start(_folder);
+    }
+
+    /// <summary>The server stand-in on a free port, over a new file in <paramref name="folder"/>, with its first admin.</summary>
+    internal static (Server Server, Uri Address) Start(string folder)
+    {
+        Directory.CreateDirectory(folder);
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
         var port = ((IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
-        _server = new Server(Path.Combine(_folder, "server.db"), "admin@example.com", Password);
-        _server.Start(port);
-        _address = ApiStore.Normalize($"http://127.0.0.1:{port}");
+        var server = new Server(Path.Combine(folder, "server.db"), "admin@example.com", Password);
+        server.Start(port);
+        return (server, ApiStore.Normalize($"http://127.0.0.1:{port}"));
     }
 
     public void Dispose()
