@@ -337,10 +337,12 @@ internal sealed class MainForm : AppForm
         if (window.Changed) await (all ? ReloadAllAsync() : ReloadAsync());
     }
 
-    private async Task DialogAsync(Form window)
+    // These windows change nothing the main window shows (a licence change comes through License.Changed), so the
+    // period shown stays as it is.
+    private Task DialogAsync(Form window)
     {
         using (window) window.ShowDialog(this);
-        await ReloadAllAsync();
+        return Task.CompletedTask;
     }
 
     private void FillProjectsMenu()
