@@ -47,12 +47,14 @@ internal sealed class InvoiceDesignerWindow : AppForm
         _page = rows.Add("Page", Choice("Letter", "A4"), 100);
         _font = rows.Add("Font", Choice("Helvetica", "Courier"), 100);
         _size = rows.Add("Text size", new NumericUpDown { Minimum = 7, Maximum = 14, DecimalPlaces = 1, Increment = 0.5m }, 60);
-        _accent = Colour(rows, "Accent");
-        _ink = Colour(rows, "Text");
-        _muted = Colour(rows, "Muted text");
-        _band = Colour(rows, "Bands");
+        _accent = Colour(rows, "Accent", InvoiceTemplate.Standard.Accent);
+        _ink = Colour(rows, "Text", InvoiceTemplate.Standard.Ink);
+        _muted = Colour(rows, "Muted text", InvoiceTemplate.Standard.Muted);
+        _band = Colour(rows, "Bands", InvoiceTemplate.Standard.Band);
         Button picture = rows.Add("Logo", Ui.NewButton("Picture...", 0, 0), 90), none = Ui.NewButton("None", picture.Right + 6, picture.Top, 60);
-        _logoNote = Ui.NewNote("", none.Right + 8, picture.Top + 6, 120, 20);
+        // Narrow enough to end before the wording grid; a longer note takes two lines beside the buttons.
+        _logoNote = Ui.NewNote("", none.Right + 8, picture.Top - 1, 80, 30);
+        _logoNote.TextAlign = ContentAlignment.MiddleLeft;
         _edit.Controls.AddRange([none, _logoNote]);
         _logoWidth = rows.Add("Logo width", new NumericUpDown { Minimum = 20, Maximum = 300 }, 60);
         _place = Choice("At the left", "At the right");
@@ -147,8 +149,9 @@ internal sealed class InvoiceDesignerWindow : AppForm
         return box;
     }
 
-    /// <summary>A colour's #RRGGBB box, with a swatch beside it that opens the colour picker.</summary>
-    private TextBox Colour(Rows rows, string label)
+    /// <summary>A colour's #RRGGBB box, with a swatch beside it that opens the colour picker. The swatch shows
+    /// the colour as the template reads it, so what does not read as one shows the standard colour it prints.</summary>
+    private TextBox Colour(Rows rows, string label, string standard)
     {
         var text = rows.Add(label, Ui.NewText(), 80);
         var swatch = Ui.NewButton("", text.Right + 6, text.Top - 2, 40);
@@ -156,7 +159,8 @@ internal sealed class InvoiceDesignerWindow : AppForm
         _edit.Controls.Add(swatch);
         text.TextChanged += (_, _) =>
         {
-            swatch.BackColor = Ui.Hex(text.Text.Trim());
+            var rgb = InvoiceTemplate.Color(text.Text, InvoiceTemplate.Color(standard, Rgb.Black));
+            swatch.BackColor = Color.FromArgb((int)Math.Round(rgb.R * 255), (int)Math.Round(rgb.G * 255), (int)Math.Round(rgb.B * 255));
             Changed();
         };
         swatch.Click += (_, _) =>
@@ -189,9 +193,12 @@ internal sealed class InvoiceDesignerWindow : AppForm
         _place.SelectedIndex = t.LogoPlace == "right" ? 1 : 0;
         (_entries.Checked, _times.Checked, _taxNumber.Checked, _pageNumbers.Checked) = (t.ShowEntries, t.ShowEntryTimes, t.ShowTaxNumber, t.ShowPageNumbers);
         // The template's parts first, in its order, then the ones it leaves out.
+        // Mono does not repaint the ticks of a refilled list unless the refill is one update.
+        _parts.BeginUpdate();
         _parts.Items.Clear();
         foreach (var part in t.Blocks.Distinct().Where(InvoiceTemplate.Parts.All.Contains).Concat(InvoiceTemplate.Parts.All.Except(t.Blocks)))
             _parts.Items.Add(new Part(part), t.Has(part));
+        _parts.EndUpdate();
         foreach (DataGridViewRow row in _labels.Rows)
             row.Cells[1].Value = t.Labels.GetValueOrDefault((string)row.Tag, "");
         _filling = false;

@@ -435,7 +435,8 @@ sealed partial class SimpleView : Panel {
     }
 
     void HideHint() {
-        if (_hinted is { IsDisposed: false } box) _hint.Hide(box);
+        // Under Mono the grid disposes its editing box before CellEndEdit; the tip is hidden all the same.
+        if (_hinted is { } box) _hint.Hide(box.IsDisposed ? _grid : box);
         _hinted = null;
     }
 

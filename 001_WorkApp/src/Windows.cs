@@ -48,7 +48,7 @@ sealed class HolidaysWindow : ListWindow<Holiday>
   async Task AddAsync()
   {
     using var dialog = new AppForm();
-    Ui.BeginInit(dialog, "New holiday", 380, 130);
+    Ui.BeginInit(dialog, "New holiday", 450, 130);
     var rows = new Rows(dialog);
     // Opens on today's month and day in the year shown; the day is capped at 28 so every month of
     // any year is valid, e.g. a 31st becomes the 28th.
@@ -123,7 +123,7 @@ sealed class UsersWindow : ListWindow<User>
   {
     var start = user ?? new User { Role = "worker" };
     using var dialog = new AppForm();
-    Ui.BeginInit(dialog, user is null ? "New user" : user.Name, 460, 290);
+    Ui.BeginInit(dialog, user is null ? "New user" : user.Name, 500, 290);
     var rows = new Rows(dialog);
     var name = rows.Add<TextBox>("Name", Ui.NewText(text: start.Name), 330);
     var email = rows.Add<TextBox>("E-mail", Ui.NewText(text: start.Email), 330);

@@ -7,7 +7,7 @@ namespace Welradex.About;
 /// </summary>
 public sealed class AboutWindow : Form
 {
-    private static readonly Color Bad = Color.FromArgb(192, 57, 43), Good = Color.FromArgb(30, 142, 90);
+    private static readonly Color Bad = Color.FromArgb(192, 57, 43);
     private readonly IAboutHost host;
     private readonly FlowLayoutPanel page = new() { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoScroll = true, Padding = new Padding(10) };
     private readonly Label license, note, licenseAnswer, updateStatus, updateAnswer;
@@ -80,7 +80,7 @@ public sealed class AboutWindow : Form
     private async Task RunAsync(Button button, Label answer, Func<Task<string>> call)
     {
         button.Enabled = false;
-        try { Say(answer, await call(), Good); }
+        try { Say(answer, await call(), SystemColors.ControlText); }
         catch (Exception ex) { Say(answer, ex.Message, Bad); }
         if (IsDisposed) return;
         button.Enabled = true;

@@ -283,8 +283,9 @@ CREATE TABLE IF NOT EXISTS server_tokens (hash TEXT PRIMARY KEY, user_id INTEGER
         {
             var old = FindUser(id) ?? throw new StoreException("There is no such user.", 404);
             if (user.Role != Roles.Admin || !user.Active) KeepAnAdmin(old);
-            Exec("UPDATE server_users SET email=$e, name=$n, role=$r, active=$a WHERE id=$id", p);
+            // The password is checked, and set, first, so that a refused one changes nothing.
             if (password is not null) SetPassword(id, password);
+            Exec("UPDATE server_users SET email=$e, name=$n, role=$r, active=$a WHERE id=$id", p);
             // A deactivated user is signed out everywhere.
             if (!user.Active) Exec("DELETE FROM server_tokens WHERE user_id=$id", ("$id", id));
         }

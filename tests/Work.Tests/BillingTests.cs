@@ -108,6 +108,8 @@ public sealed class BillingTests
             new TimeReport.Bar("Licence - Acme", "#FF9800", 0, 3000, "CAD")], By(TimeReport.ByProject));
         // A group that mixes currencies has none.
         Assert.Equal([("Ann", 120L, 18000L, ""), ("User 2", 45L, 4500L, "CAD")], By(TimeReport.ByUser).Select(b => (b.Name, b.Minutes, b.AmountCents, b.Currency)));
+        // Its CSV leaves the amount out rather than adding up dollars of two kinds.
+        Assert.Contains("Ann,2.00,,\n", TimeReport.Csv(By(TimeReport.ByUser), new DateOnly(2026, 3, 2), new DateOnly(2026, 3, 4)).Replace("\r\n", "\n"));
     }
 
     [Fact]

@@ -321,7 +321,11 @@ public sealed class InvoiceTests : IDisposable
             Pump(() => Button(designer, "Save").Enabled);
             Button(designer, "Add").PerformClick();
             Field<TextBox>(designer, "_name").Text = "Red";
-            Field<TextBox>(designer, "_accent").Text = "#B4232A";
+            // A colour name is not one the template reads: the swatch shows the standard accent it prints.
+            var accent = Field<TextBox>(designer, "_accent");
+            accent.Text = "red";
+            Assert.Equal(System.Drawing.Color.FromArgb(15, 118, 110), All(designer).OfType<Button>().Single(b => b.Left == accent.Right + 6 && b.Top == accent.Top - 2).BackColor);
+            accent.Text = "#B4232A";
             Field<DataGridView>(designer, "_labels").Rows[0].Cells[1].Value = "FACTURE";
             Drive(() => Button(designer, "Preview").PerformClick(),
                 () => Open<InvoicePreviewWindow>() is { } p && All(p).OfType<PagePreview>().Single().PageCount == 1 && Press(p, "Close"));

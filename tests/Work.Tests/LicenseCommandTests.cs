@@ -179,6 +179,7 @@ public sealed class LicenseCommandTests : IDisposable
 
             Click("Check for updates", "updateAnswer");
             Assert.StartsWith("Activate this copy under Help, About", Label("updateAnswer"));
+            Assert.Equal(System.Drawing.SystemColors.ControlText, about.Controls.Find("updateAnswer", true)[0].ForeColor);
 
             ((CheckBox)about.Controls.Find("automaticUpdates", true)[0]).Checked = false;
             Assert.False(AppSettings.Load(_dir).AutomaticUpdates);

@@ -103,6 +103,9 @@ public sealed class ServerTests : IDisposable
         using var signedIn = await SignIn("sam@example.com");
         await signedIn.AddEntryAsync(new EntryInput(await AProject(admin), Monday, Monday.AddHours(1), "Time"));
 
+        // A refused password refuses the whole change.
+        Assert.Equal(400, await Refused(() => admin.SaveUserAsync(sam with { Name = "Samuel" }, "short")));
+        Assert.Equal("Sam", (await admin.UsersAsync()).Single(u => u.Id == sam.Id).Name);
         // A change of role counts at once, for the sign-in already made too.
         await admin.SaveUserAsync(sam with { Role = Roles.Manager }, null);
         using (var resumed = await ApiStore.ResumeAsync(_address, signedIn.Token))

@@ -422,6 +422,9 @@ public sealed class WindowTests : IDisposable
         Field<ComboBox>(window, "_group").SelectedIndex = 1;
         Pump(() => Bars()[0].Name == "Bayside");
         Assert.Contains("Bayside,3.00,135.00,CAD", TimeReport.Csv(Bars(), _period.Start, _period.End));
+        // A period that ends before it begins leaves nothing to save.
+        Field<DateTimePicker>(window, "_to").Value = _period.Start.AddDays(-1).ToDateTime(TimeOnly.MinValue);
+        Pump(() => Bars().Count == 0);
 
         // The picture, as Save picture... draws it: every bar, however short the window.
         var chart = Field<BarChart>(window, "_chart");

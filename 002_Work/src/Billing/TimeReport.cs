@@ -86,7 +86,7 @@ public static class TimeReport
         csv.AppendLine($"From,{from:yyyy-MM-dd},To,{to:yyyy-MM-dd}");
         csv.AppendLine("Name,Hours,Amount,Currency");
         foreach (var bar in bars)
-            csv.AppendLine($"{TaxReport.Cell(bar.Name)},{Work.Time.TimeSplit.Hours(bar.Minutes)},{Money.Plain(bar.AmountCents)},{bar.Currency}");
+            csv.AppendLine($"{TaxReport.Cell(bar.Name)},{Work.Time.TimeSplit.Hours(bar.Minutes)},{(bar.Currency == "" ? "" : Money.Plain(bar.AmountCents))},{bar.Currency}");
         return csv.ToString();
     }
 }
