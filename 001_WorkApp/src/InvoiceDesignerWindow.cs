@@ -159,8 +159,7 @@ internal sealed class InvoiceDesignerWindow : AppForm
         _edit.Controls.Add(swatch);
         text.TextChanged += (_, _) =>
         {
-            var rgb = InvoiceTemplate.Color(text.Text, InvoiceTemplate.Color(standard, Rgb.Black));
-            swatch.BackColor = Color.FromArgb((int)Math.Round(rgb.R * 255), (int)Math.Round(rgb.G * 255), (int)Math.Round(rgb.B * 255));
+            swatch.BackColor = ScreenCanvas.Colour(InvoiceTemplate.Color(text.Text, InvoiceTemplate.Color(standard, Rgb.Black)));
             Changed();
         };
         swatch.Click += (_, _) =>

@@ -52,7 +52,7 @@ internal sealed class ScreenCanvas : IPageCanvas, IDisposable
     /// Rgb channels are taken as 0 to 1 fractions and scaled to 0 to 255; a null colour draws
     /// black.
     /// </summary>
-    private static Color Colour(Rgb? c) => c is null
+    internal static Color Colour(Rgb? c) => c is null
         ? Color.Black
         : Color.FromArgb((int)(c.Value.R * 255), (int)(c.Value.G * 255), (int)(c.Value.B * 255));
 
