@@ -202,8 +202,10 @@ sealed class DayView : ScrollableControl
                 // An empty title still takes one line, so the row keeps a visible height.
                 var lines = WrapText(graphics, entry.Title.Length == 0 ? "-" : entry.Title, descWidth);
                 // Each row is its wrapped lines plus padding, and never less than 26 px. Example:
-                // 3 lines at a 16 px font height give 58 px.
-                int height = Math.Max(Ui.Px(26), lines.Count * rowHeight + Ui.Px(10));
+                // 3 lines at a 16 px font height give 58 px. An invoiced row also holds the
+                // invoice's number that PaintTable draws one line down, under the hours.
+                int text = Math.Max(lines.Count * rowHeight, entry.InvoiceId is null ? 0 : rowHeight + smallFont.Height + 2);
+                int height = Math.Max(Ui.Px(26), text + Ui.Px(10));
                 rows.Add(new RowLayout(entry, rowTop, height, lines));
                 rowTop += height;
             }

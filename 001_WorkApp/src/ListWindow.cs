@@ -7,7 +7,7 @@ abstract class ListWindow<T> : AppForm where T : class
     readonly ListView _list;
     /// <summary>
     /// The first flag marks buttons that stay disabled until exactly one row is selected; the
-    /// second is false for a button shown but never enabled (the user lacks the right).
+    /// second is false for a button never enabled (the user lacks the right), shown or hidden.
     /// </summary>
     readonly List<(Button, bool, bool)> _buttons = [];   // the buttons along the right, and if one wants a row selected
     int _buttonY = 12;
@@ -95,7 +95,7 @@ abstract class ListWindow<T> : AppForm where T : class
             _buttonY += 34;
         }
         Controls.Add(button);
-        _buttons.Add((button, selectionRequired, enabled));
+        _buttons.Add((button, selectionRequired, enabled && requires));
         return button;
     }
 

@@ -193,6 +193,7 @@ sealed class NewInvoiceDialog : AppForm
         // draft gets saved.
         var draft = _draft;
         if (draft is null) return;
+        var version = _version;
         _ok.Enabled = false;
         // The template is looked up again at save time and stored in the invoice's JSON data, so
         // the saved invoice keeps the template chosen now.
@@ -202,8 +203,8 @@ sealed class NewInvoiceDialog : AppForm
             DialogResult = DialogResult.OK;
         }
         // Turned back on even after a success, so the button can be used again if the form is
-        // still open.
-        _ok.Enabled = true;
+        // still open; unless a preview has started since, which turns it on for its own draft.
+        if (version == _version) _ok.Enabled = true;
     }
 
     sealed record ContractChoice(Contract Contract)

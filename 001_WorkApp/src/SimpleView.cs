@@ -219,8 +219,8 @@ sealed partial class SimpleView : Panel {
             } else if (e.KeyCode == Keys.Delete && !_grid.IsCurrentCellInEditMode && Selected is { } chosen) {
                 e.Handled = true;
                 // Put off, like the remove column's click, so the row is not removed while the
-                // grid is still handling the key.
-                BeginInvoke(() => DeleteRequested?.Invoke(chosen));
+                // grid is still handling the key. Only rows that may be written, as there.
+                if (_grid.CurrentRow?.ReadOnly != true) BeginInvoke(() => DeleteRequested?.Invoke(chosen));
             } else if (e.KeyCode == Keys.Insert) { e.Handled = true; FocusAdd(); }
             else if (!FixedMode && IsDropDownKey(e) && _grid.CurrentCell?.ColumnIndex == TimeColumn) {
                 e.Handled = true;
@@ -553,9 +553,9 @@ sealed partial class SimpleView : Panel {
         // the 140 before it.
         int rowHeight = Ui.Px(30), pad = Ui.Px(16), total = width - pad, rate = total - Ui.Px(150),
             time = rate - Ui.Px(140), who = userNames == null ? 0 : Ui.Px(150);
-        // One row for the headings, one per line, and one for the summary, plus 12 scaled pixels:
-        // six above the summary and six below.
-        var image = new Bitmap(width, rowHeight * (items.Count + 2) + Ui.Px(12));
+        // One row for the headings, one per line (or one for the note that there are none), and
+        // one for the summary, plus 12 scaled pixels: six above the summary and six below.
+        var image = new Bitmap(width, rowHeight * (Math.Max(items.Count, 1) + 2) + Ui.Px(12));
         var blocks = new List<int>();
         using var g = Graphics.FromImage(image);
         g.Clear(Ui.Window);
@@ -582,9 +582,12 @@ sealed partial class SimpleView : Panel {
             y += rowHeight;
             g.DrawLine(rule, pad, y - 1, width - pad, y - 1);
         }
-        if (items.Count == 0) TextRenderer.DrawText(g, fixedPrice ? "No items in this period." : "No services in this period.", body,
-            new Rectangle(pad, y, width - 2 * pad, rowHeight), Ui.Muted,
-            TextFormatFlags.VerticalCenter | TextFormatFlags.Left | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPadding);
+        if (items.Count == 0) {
+            TextRenderer.DrawText(g, fixedPrice ? "No items in this period." : "No services in this period.", body,
+                new Rectangle(pad, y, width - 2 * pad, rowHeight), Ui.Muted,
+                TextFormatFlags.VerticalCenter | TextFormatFlags.Left | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPadding);
+            y += rowHeight;
+        }
 
         // The summary line, a little below the rows.
         y += Ui.Px(6);

@@ -91,7 +91,9 @@ internal sealed class TimeReportWindow : AppForm {
 		if(!IsHandleCreated || _group.SelectedIndex<0) return;
 		// Only the newest request may show its answer.
 		var version=++_version;
-		if(To<From) { _bars=[]; _chart.Show([],"The period ends before it begins."); return; }
+		// Until this period's bars come, the CSV holds none, rather than an earlier period's.
+		_bars=[];
+		if(To<From) { _chart.Show([],"The period ends before it begins."); return; }
 		IReadOnlyList<TimeReport.Bar> bars=[];
 		if(!await Dialogs.Try(this,async () => {
 			// Stores other than ApiStore always read everybody's time. Otherwise, without the

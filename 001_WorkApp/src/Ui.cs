@@ -86,7 +86,7 @@ internal static partial class Ui
     {
         // A malformed or empty stored colour falls back to the accent instead of throwing into a
         // paint.
-        try { return ColorTranslator.FromHtml(hex); }
+        try { return string.IsNullOrEmpty(hex) ? Accent : ColorTranslator.FromHtml(hex); }
         catch (Exception ex) when (ex is ArgumentException or FormatException) { return Accent; }
     }
 

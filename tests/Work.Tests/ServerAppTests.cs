@@ -123,6 +123,7 @@ public sealed class ServerAppTests : IDisposable
         var nine = DateTime.Today.AddHours(9);
         Wait(_admin.AddEntryAsync(new EntryInput(project.Id, nine, nine.AddHours(1), "Planning")));
         Wait(_admin.AddEntryAsync(new EntryInput(project.Id, nine.AddHours(2), nine.AddHours(3), "Building", wes.Id)));
+        Wait(_admin.SaveServiceAsync(new Service { Name = "Support", RateCents = 7500 }));
 
         // The administrator sees everybody's time, each row named; a user no longer there filters nothing.
         using (var form = Open(_admin, showUserId: 999))
@@ -160,6 +161,14 @@ public sealed class ServerAppTests : IDisposable
             Assert.Equal(wes.Id, Shown(form).Single().UserId);
             Assert.False(All(form).OfType<DayView>().Single().ShowUsers);
             Assert.False(form.MainMenuStrip!.Items.OfType<ToolStripMenuItem>().Single(m => m.Text == "Manage").DropDownItems.Cast<ToolStripItem>().Single(i => i.Text == "Users...").Available);
+
+            // Nor may they change a service: its hidden Change... stays off with a row chosen, so a double-click opens nothing.
+            using var services = new ServicesWindow(worker);
+            services.Show();
+            var rows = All(services).OfType<ListView>().Single();
+            Until(() => rows.Items.Count == 1);
+            rows.Items[0].Selected = true;
+            Assert.False(All(services).OfType<Button>().Single(b => b.Text == "Change...").Enabled);
         }
     }
 

@@ -160,12 +160,21 @@ public sealed class WindowTests : IDisposable
         Assert.Equal("Patch", Entries().Single(e => e.Id == parts[1].Id).Description);
 
         // The window shows them, with the project; a delete is asked first, and a No keeps the time.
-        typeof(MainForm).GetMethod("ReloadAllAsync", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(main, []);
+        void Reload() => typeof(MainForm).GetMethod("ReloadAllAsync", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(main, []);
+        Reload();
         Pump(() => Field<IReadOnlyList<Entry>>(days, "entries").Count == 2);
         Assert.Contains(made.Id, Field<Dictionary<long, Project>>(days, "projects").Keys);
         Raise(days, "DeleteRequested", Field<IReadOnlyList<Entry>>(days, "entries").Single(e => e.Id == parts[1].Id));
         Pump(() => Said().StartsWith("Delete this time, Patch"));
         Assert.Equal(2, Entries().Count);
+
+        // Invoiced, each row grows to hold the invoice's number under its hours, so the days after move down.
+        var tops = days.DayTops;
+        var draft = InvoiceBuilder.Build(_bayside, Wait(_store.ProjectsAsync()), Entries(), Wait(_store.SettingsAsync()), _period, Clock.Today, []);
+        Wait(_store.CreateInvoiceAsync(draft.Invoice, draft.EntryIds, draft.ItemIds));
+        Reload();
+        Pump(() => Field<IReadOnlyList<Entry>>(days, "entries").All(e => e.InvoiceId is not null));
+        Assert.True(days.DayTops[2] > tops[2]);
     }
 
     [Fact]
@@ -243,6 +252,21 @@ public sealed class WindowTests : IDisposable
         Raise(lines, "DeleteRequested", row.Tag!);
         Pump(() => grid.Rows.Count == 0);
         Assert.Equal("time", Items().Single().Kind);
+        // Its picture with no lines keeps a row for saying so above the summary, as one line does.
+        int Tall(IReadOnlyList<Item> shown) { using var image = SimpleView.Render(shown, new Dictionary<long, Contract>(), "CAD", 600, null, false, true).Image; return image.Height; }
+        Assert.Equal(Tall(Items()), Tall([]));
+
+        // Invoiced, the line is read-only, and the Delete key on it asks nothing of the store.
+        var draft = InvoiceBuilder.Build(_harbour, [], [], Wait(_store.SettingsAsync()), Periods.Of(_harbour, Clock.Today), Clock.Today, Items());
+        Wait(_store.CreateInvoiceAsync(draft.Invoice, draft.EntryIds, draft.ItemIds));
+        Field<ComboBox>(main, "_view").SelectedIndex = 1;
+        Pump(() => grid.Rows.Count == 1 && grid.Rows[0].ReadOnly);
+        grid.CurrentCell = grid.Rows[0].Cells[2];
+        int said = Dialogs.Suppressed.Count;
+        typeof(Control).GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(grid, [new KeyEventArgs(Keys.Delete)]);
+        var second = DateTime.UtcNow.AddSeconds(1);
+        Pump(() => DateTime.UtcNow > second);
+        Assert.Equal(said, Dialogs.Suppressed.Count);
     }
 
     // 7. Contracts and projects

@@ -128,9 +128,10 @@ public static class SmtpSender
             {
                 await session.Command("QUIT", 221, timeout.Token);
             }
-            catch (Exception error) when (error is SmtpException or IOException)
+            catch (Exception error) when (error is SmtpException or IOException or OperationCanceledException)
             {
-                // Mail delivered is not undelivered because the server hung up early.
+                // Mail delivered is not undelivered because the server hung up early, or the
+                // minute ran out waiting for its goodbye.
             }
         }
         catch (OperationCanceledException) when (!cancel.IsCancellationRequested)
@@ -186,7 +187,7 @@ public static class SmtpSender
         var message = new StringBuilder();
         message.Append("From: ").Append(Address(settings.FromName, settings.FromAddress)).Append("\r\n");
         message.Append("To: ").Append(string.Join(", ",
-            mail.To.Select(a => "<" + a.Trim() + ">"))).Append("\r\n");
+            mail.To.Where(a => a.Trim().Length > 0).Select(a => "<" + a.Trim() + ">"))).Append("\r\n");
         message.Append("Subject: ").Append(Header(mail.Subject)).Append("\r\n");
         // Date is RFC 5322 style; "zzz" gives "+02:00", and dropping the colon gives "+0200".
         message.Append("Date: ").Append(now.ToString("ddd, dd MMM yyyy HH:mm:ss ",

@@ -1,3 +1,4 @@
+using System.Globalization;
 using Work.Billing;
 
 namespace Work.Model;
@@ -41,7 +42,7 @@ public sealed record Item
     /// Throws a FormatException when WorkDate is empty or not exactly in the yyyy-MM-dd form, so a
     /// record left at its default cannot give a date.
     /// </summary>
-    public DateOnly Date => DateOnly.ParseExact(WorkDate, "yyyy-MM-dd");
+    public DateOnly Date => DateOnly.ParseExact(WorkDate, "yyyy-MM-dd", CultureInfo.InvariantCulture);
     /// <summary>
     /// Only the exact lowercase "fixed" counts; any other kind, including an unknown one, is billed
     /// by the hour.

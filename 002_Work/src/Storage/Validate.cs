@@ -11,8 +11,8 @@ static class Validate
     /// <summary>A quantity, in the units it is entered in, has no bigger an upper bound.</summary>
     public static readonly decimal MaxQuantity = 1_000_000m;
 
-    /// <summary>What one item may be billed, in minutes.</summary>
-    public const int MaxItemMinutes = 599_940;
+    /// <summary>What one item may be billed, in minutes: 9999:59.</summary>
+    public const int MaxItemMinutes = 599_999;
 
     public static void Contract(Work.Model.Contract c)
     {
