@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.RegularExpressions;
 using Work.Model;
 
@@ -139,7 +140,7 @@ static class Validate
         if (i.Quantity is < 0 or > 1_000_000 || decimal.Round(i.Quantity, 4) != i.Quantity)
             throw new StoreException("The quantity is from 0 to 1,000,000, to 4 decimal places.", 400);
         // Needs exactly yyyy-MM-dd, so 2-1-5 fails.
-        if (!DateOnly.TryParseExact(i.WorkDate, "yyyy-MM-dd", out _))
+        if (!DateOnly.TryParseExact(i.WorkDate, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out _))
             throw new StoreException("The item's day is not a date.", 400);
         OwnTax(i.TaxName, i.TaxPercent);
     }
