@@ -57,11 +57,11 @@ public sealed record PeriodSummary(
             loggedMinutes += i.IsFixed ? 0 : i.Minutes;
             Add(i.ContractId, new(i.AmountCents, i.TaxName, i.TaxPercent));
         }
-        foreach (var (contractId, line) in lines)
+        foreach (var (contractId, contractLines) in lines)
         {
             // Contract taxes are worked out over all lines of that contract together.
-            loggedCents += line.Sum(l => l.AmountCents) +
-                           Taxes.Of(contractById[contractId].Taxes, line).Sum(t => t.AmountCents);
+            loggedCents += contractLines.Sum(l => l.AmountCents) +
+                           Taxes.Of(contractById[contractId].Taxes, contractLines).Sum(t => t.AmountCents);
         }
 
         var availableMinutes = calendar.AvailableMinutes(period, shown);

@@ -52,7 +52,7 @@ public static class InvoicePdf
 
         // The sizes below were laid out for 9pt text; a larger template font
         // scales the whole layout by the same factor, within 7pt to 14pt.
-        private readonly float _s = (Math.Clamp(t.TextSize, 7f, 14f)) / 9f;
+        private readonly float _scale = (Math.Clamp(t.TextSize, 7f, 14f)) / 9f;
         private readonly Rgb _ink = InvoiceTemplate.Color(t.Ink, Rgb.Of(31, 41, 55));
         private readonly Rgb _muted = InvoiceTemplate.Color(t.Muted, Rgb.Of(107, 114, 128));
         private readonly Rgb _accent = InvoiceTemplate.Color(t.Accent, Rgb.Of(15, 118, 110));
@@ -60,13 +60,13 @@ public static class InvoicePdf
         private readonly Rgb _rule = Rgb.Of(208, 213, 219);
 
         private float ColDate => _left;
-        private float ColTime => _left + 72 * _s;
+        private float ColTime => _left + 72 * _scale;
         /// <summary>The description x-position (wider when the clock-time column is shown).</summary>
-        private float ColText => t.ShowEntryTimes ? _left + 160 * _s : _left + 80 * _s;
-        private float ColHours => _right - 70 * _s;
+        private float ColText => t.ShowEntryTimes ? _left + 160 * _scale : _left + 80 * _scale;
+        private float ColHours => _right - 70 * _scale;
         private float ColAmount => _right;
 
-        private float S(float size) => size * _s;
+        private float S(float size) => size * _scale;
 
         public void Run()
         {
@@ -316,13 +316,13 @@ public static class InvoicePdf
         /// <summary>
         /// Where the tax column ends, in a bill that has some.
         /// </summary>
-        private float ColTax => _right - 100 * _s;
+        private float ColTax => _right - 100 * _scale;
 
         /// <summary>The rate column's right edge, moved over when there is a tax column.</summary>
-        private float ColRate(bool taxes) => _right - (taxes ? 190 : 100) * _s;
+        private float ColRate(bool taxes) => _right - (taxes ? 190 : 100) * _scale;
 
         /// <summary>The "billed" or "units" column, always left of the rate.</summary>
-        private float ColBilled(bool taxes) => ColRate(taxes) - 100 * _s;
+        private float ColBilled(bool taxes) => ColRate(taxes) - 100 * _scale;
 
         private float ItemsHeading(float y, bool fixedPrice, bool taxes)
         {
@@ -404,8 +404,8 @@ public static class InvoicePdf
             {
                 // The taxable base is printed only when it differs from the subtotal, as in "VAT
                 // (20%) on …".
-                var base_ = tax.TaxableCents is { } over && over != data.SubtotalCents
-                    ? " on " + Money.Format(over, data.Currency) : "";
+                var base_ = tax.TaxableCents is { } taxable && taxable != data.SubtotalCents
+                    ? " on " + Money.Format(taxable, data.Currency) : "";
                 // The percent keeps up to three decimals in invariant culture, e.g. 7.125 stays
                 // "7.125" and 20 prints as "20".
                 Row(ref y, $"{tax.Name} ({tax.Percent.ToString("0.###", CultureInfo.InvariantCulture)}%){base_}", Money.Format(tax.AmountCents, data.Currency), total: false);

@@ -130,7 +130,7 @@ public sealed record InvoiceTemplate
 
     /// <summary>Page width and height, in points (72 to the inch).</summary>
     public (float Width, float Height) Page =>
-        PageSize == "a4" ? (595.28f, 841.89f) : (612, 792);
+        PageSize == "a4" ? (PdfDocument.A4Width, PdfDocument.A4Height) : (PdfDocument.LetterWidth, PdfDocument.LetterHeight);
 
     /// <summary>
     /// The logo's bytes, or <c>null</c> when there is none to show — either never set, not base64,

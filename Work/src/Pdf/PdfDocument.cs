@@ -348,8 +348,7 @@ public sealed class PdfDocument : IPageCanvas
                 for (int i = 0; i < rowBytes; i++)
                 {
                     int left = i >= perPixel ? out_[i - perPixel] : 0, up = above[i], upLeft = i >= perPixel ? above[i - perPixel] : 0;
-                    int recon = i;
-                    out_[recon] = (byte)(line[i] + filter switch
+                    out_[i] = (byte)(line[i] + filter switch
                     {
                         1 => left, 2 => up, 3 => (left + up) / 2,
                         4 => Paeth(left, up, upLeft), _ => 0,

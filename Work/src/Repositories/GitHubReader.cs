@@ -57,7 +57,7 @@ internal sealed class GitHubReader(HttpClient http, Uri api, string token)
 		string since = period.Start.AddDays(-1).UtcDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture);
 		string until = period.End.AddDays(1).UtcDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture);
 
-		Dictionary<string, (Commit Take, SortedSet<string> Branches)> taken = new(StringComparer.Ordinal);
+		Dictionary<string, (Commit Commit, SortedSet<string> Branches)> taken = new(StringComparer.Ordinal);
 		foreach (string branch in names)
 		{
 			// The since and until values contain only digits, dashes, colons, T and Z, so they are
@@ -78,7 +78,7 @@ internal sealed class GitHubReader(HttpClient http, Uri api, string token)
 					// The first branch to name a sha builds the Commit, and later branches only
 					// add their names. A commit's fields therefore come from whichever copy was
 					// read first, and its branch set never holds the same name twice.
-					if (!taken.TryGetValue(sha, out (Commit Take, SortedSet<string> Branches) value))
+					if (!taken.TryGetValue(sha, out (Commit Commit, SortedSet<string> Branches) value))
 					{
 						(string Subject, string Body) text = Commit.SplitMessage(Text(commit, "message"));
 						value = (new Commit(url, sha, Text(who, "name"), Text(who, "email"), when, [], text.Subject, text.Body), new SortedSet<string>(StringComparer.Ordinal));
@@ -92,7 +92,7 @@ internal sealed class GitHubReader(HttpClient http, Uri api, string token)
 		// Each commit's branch list is copied from its SortedSet, so the names come out in ordinal
 		// order whatever order the branches were walked in. The commits themselves come out in no
 		// order this method promises.
-		return [.. taken.Values.Select(entry => entry.Take with { Branches = [.. entry.Branches] })];
+		return [.. taken.Values.Select(entry => entry.Commit with { Branches = [.. entry.Branches] })];
 	}
 
 	/// <summary>
@@ -246,14 +246,13 @@ internal sealed class GitHubReader(HttpClient http, Uri api, string token)
 		catch (JsonException)
 		{
 		}
-		string why = response.StatusCode switch
+		return response.StatusCode switch
 		{
 			HttpStatusCode.Unauthorized => "GitHub refused the token (it may have expired or been revoked)",
 			HttpStatusCode.Forbidden => "GitHub refused the token for this repository" + (message.Length > 0 ? " (" + message + ")" : ""),
 			HttpStatusCode.NotFound => "not found on GitHub, or the token cannot see it",
 			_ => "GitHub answered " + status + " " + response.ReasonPhrase + (message.Length > 0 ? " (" + message + ")" : ""),
 		};
-		return why;
 	}
 
 	private static string? Header(HttpResponseMessage response, string name) => response.Headers.TryGetValues(name, out IEnumerable<string>? values) ? values.FirstOrDefault()?.Trim() : null;

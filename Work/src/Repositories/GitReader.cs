@@ -105,14 +105,14 @@ internal sealed class GitReader
 
 				// The first branch a commit is found on supplies its fields; later branches only
 				// add their names to the set.
-				if (!seen.TryGetValue(fields[0], out var entry2))
+				if (!seen.TryGetValue(fields[0], out var known))
 				{
 					var (title, body) = Commit.SplitMessage(fields[4]);
-					entry2 = (new Commit(url, fields[0], fields[1], fields[2], authored, [], title, body), new SortedSet<string>(StringComparer.Ordinal));
-					seen[fields[0]] = entry2;
+					known = (new Commit(url, fields[0], fields[1], fields[2], authored, [], title, body), new SortedSet<string>(StringComparer.Ordinal));
+					seen[fields[0]] = known;
 				}
 
-				entry2.Branches.Add(branch);
+				known.Branches.Add(branch);
 			}
 		}
 

@@ -9,7 +9,7 @@ using Work.Time;
 namespace Work.Storage;
 
 /// <summary>
-/// A server you work on through its api: its own duty, sign-in and permissions.
+/// A server you work on through its api: its own data, sign-in and permissions.
 /// </summary>
 public sealed class ApiStore : IWorkStore, IDisposable
 {
@@ -105,7 +105,7 @@ public sealed class ApiStore : IWorkStore, IDisposable
         }
     }
 
-    /// <summary>A duty remembered from before, with the token it was given.</summary>
+    /// <summary>A sign-in remembered from before, with the token it was given.</summary>
     public static async Task<ApiStore> ResumeAsync(Uri server, string token,
         HttpMessageHandler? handler = null)
     {
@@ -186,7 +186,7 @@ public sealed class ApiStore : IWorkStore, IDisposable
             {
                 // The server's own {"error": …} text is preferred over the status line, because it
                 // names the reason. GetValue<string> throws if "error" is not a string.
-                var message = node is JsonObject o ? (string?)o["error"]?.GetValue<string>() : null;
+                var message = node is JsonObject o ? o["error"]?.GetValue<string>() : null;
                 // A null node means the answer was not JSON at all, which usually means the
                 // address points at some other site, so the message asks about the address.
                 message ??= $"The server answered {(int)response.StatusCode} {response.ReasonPhrase}" +
@@ -440,7 +440,7 @@ public sealed class ApiStore : IWorkStore, IDisposable
 
     public async Task DeleteInvoiceAsync(long id) => await Call(HttpMethod.Delete, $"invoices/{id}");
 
-    // -- moving a duty in --------------------------------------------------
+    // -- moving data in ----------------------------------------------------
 
     public async Task<ImportResult> ImportAsync(ImportData data)
     {
@@ -459,9 +459,9 @@ public sealed class ApiStore : IWorkStore, IDisposable
         var answer = await Call(HttpMethod.Post, "import", body);
         // A missing "imported" object, or a missing count in it, reads as 0 for that kind.
         var counts = answer["imported"] as JsonObject ?? new JsonObject();
-        int line(string key) => counts[key]?.GetValue<int>() ?? 0;
-        return new ImportResult(line("contracts"), line("projects"), line("holidays"), line("invoices"), line("entries"),
-            line("services"), line("items"), line("products"));
+        int Imported(string key) => counts[key]?.GetValue<int>() ?? 0;
+        return new ImportResult(Imported("contracts"), Imported("projects"), Imported("holidays"), Imported("invoices"), Imported("entries"),
+            Imported("services"), Imported("items"), Imported("products"));
     }
 
     public void Dispose()

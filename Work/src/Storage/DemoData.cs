@@ -47,12 +47,12 @@ internal static class DemoData
             InvoiceMethod = "simple",
         });
 
-        var ai = await store.SaveProjectAsync(new Project { ContractId = a.Id, Name = "Cloudflare Integration", Color = "#2196F3" });
-        var api = await store.SaveProjectAsync(new Project { ContractId = a.Id, Name = "Maintenance", Color = "#FFC107" });
-        var data = await store.SaveProjectAsync(new Project { ContractId = a.Id, Name = "Coldfusion General Code", Color = "#8BC34A" });
-        var sec = await store.SaveProjectAsync(new Project { ContractId = a.Id, Name = "Cloudflare Security", Color = "#9C27B0" });
-        var apr = await store.SaveProjectAsync(new Project { ContractId = a.Id, Name = "AI/LLM Optimization", Color = "#F44336" });
-        var apd = await store.SaveProjectAsync(new Project { ContractId = a.Id, Name = "Mail Server Troubleshooting", Color = "#3F51B5" });
+        var cloudflare = await store.SaveProjectAsync(new Project { ContractId = a.Id, Name = "Cloudflare Integration", Color = "#2196F3" });
+        var maintenance = await store.SaveProjectAsync(new Project { ContractId = a.Id, Name = "Maintenance", Color = "#FFC107" });
+        var coldfusion = await store.SaveProjectAsync(new Project { ContractId = a.Id, Name = "Coldfusion General Code", Color = "#8BC34A" });
+        var security = await store.SaveProjectAsync(new Project { ContractId = a.Id, Name = "Cloudflare Security", Color = "#9C27B0" });
+        var aiOptimization = await store.SaveProjectAsync(new Project { ContractId = a.Id, Name = "AI/LLM Optimization", Color = "#F44336" });
+        var mailServer = await store.SaveProjectAsync(new Project { ContractId = a.Id, Name = "Mail Server Troubleshooting", Color = "#3F51B5" });
         await store.SaveProjectAsync(new Project { ContractId = b.Id, Name = "Warehouse Scanners", Color = "#009688" });
 
         var onSite = await store.SaveServiceAsync(new Service { Name = "On-site support", RateCents = 9500 });
@@ -67,12 +67,12 @@ internal static class DemoData
         })
             await store.SaveItemAsync(new Item { ContractId = b.Id, WorkDate = d, Name = o.Name, RateCents = o.RateCents, Minutes = m });
 
-        var rate = await store.SaveProductAsync(new Product { Name = "Barcode scanner", PriceCents = 18900 });
+        var scanner = await store.SaveProductAsync(new Product { Name = "Barcode scanner", PriceCents = 18900 });
         // A TaxPercent of zero keeps this flat fee out of tax.
         await store.SaveProductAsync(new Product { Name = "Site visit (flat fee)", PriceCents = 15000, TaxPercent = 0m });
         // Fixed items are billed by Quantity times RateCents: three scanners at 18900 cents make
         // 56700 cents.
-        await store.SaveItemAsync(new Item { ContractId = b.Id, WorkDate = "2026-04-21", Kind = "fixed", Name = rate.Name, RateCents = rate.PriceCents, Quantity = 3m });
+        await store.SaveItemAsync(new Item { ContractId = b.Id, WorkDate = "2026-04-21", Kind = "fixed", Name = scanner.Name, RateCents = scanner.PriceCents, Quantity = 3m });
         // This item carries its own PST at 7%, on top of whatever tax the contract applies.
         await store.SaveItemAsync(new Item { ContractId = b.Id, WorkDate = "2026-04-21", Kind = "fixed", Name = "Mounting brackets", RateCents = 1_250, Quantity = 6m, TaxName = "PST", TaxPercent = 7m });
 
@@ -81,25 +81,25 @@ internal static class DemoData
         foreach (var h in CanadianHolidays.For(2026))
             await store.AddHolidayAsync(h);
 
-        await Day(ai.Id, "2026-04-16T09:00", "2026-04-16T17:00", "Worked on Cloudflare to handle getting IPv6 from Cloudflare headers and converting to big int. Additional headers started being parsed as well.");
+        await Day(cloudflare.Id, "2026-04-16T09:00", "2026-04-16T17:00", "Worked on Cloudflare to handle getting IPv6 from Cloudflare headers and converting to big int. Additional headers started being parsed as well.");
         // Starts at 04:00 on the same day as the next entry, giving a day with two separate blocks
         // of time.
-        await Day(ai.Id, "2026-04-17T04:00", "2026-04-17T10:00", "Completed the final validation steps for IPv6 support, optimized Cloudflare WAF rules, improved DNS/CDN performance and confirmed checkout system stability.");
-        await Day(ai.Id, "2026-04-17T12:00", "2026-04-17T17:00", "Validated outbound order flows, completed a major WAF rule cleanup, confirmed IPv6 stability, resolved PayPal and some bogon concerns.");
+        await Day(cloudflare.Id, "2026-04-17T04:00", "2026-04-17T10:00", "Completed the final validation steps for IPv6 support, optimized Cloudflare WAF rules, improved DNS/CDN performance and confirmed checkout system stability.");
+        await Day(cloudflare.Id, "2026-04-17T12:00", "2026-04-17T17:00", "Validated outbound order flows, completed a major WAF rule cleanup, confirmed IPv6 stability, resolved PayPal and some bogon concerns.");
         // Crosses midnight, from 22:00 on the 17th to 01:00 on the 18th. This shows how an entry
         // that spans two dates is handled.
-        await Day(api.Id, "2026-04-17T22:00", "2026-04-18T01:00", "Emergency patch applied to live as I noticed some customers were not getting through to checkout because of recent IP stuff.");
-        await Day(ai.Id, "2026-04-20T09:30", "2026-04-20T17:00", "Verified system health and order flow, fixed an rDNS caching bug, documented Cloudflare AI-readiness features and response-size limits for origin servers.");
-        await Day(data.Id, "2026-04-21T10:00", "2026-04-21T17:00", "Diagnosing a sales drop, cleaning up rDNS logging, fixing a major hosts file routing issue resulting in a 403 caused by HTTP self-calls.");
-        await Day(data.Id, "2026-04-22T09:00", "2026-04-22T17:00", "Diagnosed why Amazon SP-API orders and fees weren't importing; cleared attempt-tracking records so the system could reprocess stuck orders.");
-        await Day(data.Id, "2026-04-23T10:00", "2026-04-23T15:00", "Resumed research into agentic e-commerce and implementation work, reviewing Amazon's business portal coverage of autonomous purchasing.");
-        await Day(sec.Id, "2026-04-24T12:00", "2026-04-24T15:00", "Looked into testing mTLS for authentication as an alternative to test on the staging site; set up smallstep for certificate generation.");
-        await Day(apr.Id, "2026-04-27T09:30", "2026-04-27T14:30", "Got AI agentic readiness reports evaluated to 92 and for mobile score of 93. Suggested exposing the product feeds for better product integration.");
+        await Day(maintenance.Id, "2026-04-17T22:00", "2026-04-18T01:00", "Emergency patch applied to live as I noticed some customers were not getting through to checkout because of recent IP stuff.");
+        await Day(cloudflare.Id, "2026-04-20T09:30", "2026-04-20T17:00", "Verified system health and order flow, fixed an rDNS caching bug, documented Cloudflare AI-readiness features and response-size limits for origin servers.");
+        await Day(coldfusion.Id, "2026-04-21T10:00", "2026-04-21T17:00", "Diagnosing a sales drop, cleaning up rDNS logging, fixing a major hosts file routing issue resulting in a 403 caused by HTTP self-calls.");
+        await Day(coldfusion.Id, "2026-04-22T09:00", "2026-04-22T17:00", "Diagnosed why Amazon SP-API orders and fees weren't importing; cleared attempt-tracking records so the system could reprocess stuck orders.");
+        await Day(coldfusion.Id, "2026-04-23T10:00", "2026-04-23T15:00", "Resumed research into agentic e-commerce and implementation work, reviewing Amazon's business portal coverage of autonomous purchasing.");
+        await Day(security.Id, "2026-04-24T12:00", "2026-04-24T15:00", "Looked into testing mTLS for authentication as an alternative to test on the staging site; set up smallstep for certificate generation.");
+        await Day(aiOptimization.Id, "2026-04-27T09:30", "2026-04-27T14:30", "Got AI agentic readiness reports evaluated to 92 and for mobile score of 93. Suggested exposing the product feeds for better product integration.");
         // Starts at the very minute the entry before it ends, so the two blocks sit back to back
         // with nothing in between.
-        await Day(apd.Id, "2026-04-27T14:30", "2026-04-27T16:30", "Troubleshooting focused on delivery failures and filtering issues; logs and headers reviewed to isolate where messages were being blocked.");
-        await Day(api.Id, "2026-04-28T16:30", "2026-04-28T17:00", "Provided a report of all servers currently running and their IPs.");
-        await Day(sec.Id, "2026-04-29T11:00", "2026-04-29T16:30", "Set up Cloudflare Access using the Zero Trust free plan; made sure the admin login still worked and added staff as approved users.");
+        await Day(mailServer.Id, "2026-04-27T14:30", "2026-04-27T16:30", "Troubleshooting focused on delivery failures and filtering issues; logs and headers reviewed to isolate where messages were being blocked.");
+        await Day(maintenance.Id, "2026-04-28T16:30", "2026-04-28T17:00", "Provided a report of all servers currently running and their IPs.");
+        await Day(security.Id, "2026-04-29T11:00", "2026-04-29T16:30", "Set up Cloudflare Access using the Zero Trust free plan; made sure the admin login still worked and added staff as approved users.");
 
         async Task Day(long project, string start, string end, string text) =>
             await store.AddEntryAsync(new EntryInput(project, TimeSplit.ParseMoment(start), TimeSplit.ParseMoment(end), text));

@@ -760,10 +760,10 @@ WHERE id=$id
     {
         lock (_lock)
         {
-            var status = Query("SELECT * FROM invoices WHERE id=$id", ReadInvoice, ("$id", id)).SingleOrDefault()
+            var current = Query("SELECT * FROM invoices WHERE id=$id", ReadInvoice, ("$id", id)).SingleOrDefault()
                 ?? throw new StoreException("There is no such invoice.", 404);
             // A sent or paid invoice has to be voided before it can be deleted.
-            if (status.Status is not "draft" and not "void")
+            if (current.Status is not "draft" and not "void")
                 throw new StoreException("Only a draft or a void invoice can be deleted. Void a sent one first.", 409);
             using var tx = Begin();
             // The work is released first. No row is then left pointing at an id that no longer

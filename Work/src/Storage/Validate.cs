@@ -137,7 +137,7 @@ static class Validate
             throw new StoreException("The time billed is from 0:00 to 9999:59.", 400);
         // Rejects more than four decimal places. For example, 1.23456 rounds to 1.2346, which
         // differs from it. A value like 1.50000 passes.
-        if (i.Quantity is < 0 or > 1_000_000 || decimal.Round(i.Quantity, 4) != i.Quantity)
+        if (i.Quantity < 0 || i.Quantity > MaxQuantity || decimal.Round(i.Quantity, 4) != i.Quantity)
             throw new StoreException("The quantity is from 0 to 1,000,000, to 4 decimal places.", 400);
         // Needs exactly yyyy-MM-dd, so 2-1-5 fails.
         if (!DateOnly.TryParseExact(i.WorkDate, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out _))

@@ -132,16 +132,16 @@ public static class TimeSplit
                 return int.Parse(text, CultureInfo.InvariantCulture);
             }
 
-            int tens = int.Parse(text[^2..], CultureInfo.InvariantCulture);
+            int minutes = int.Parse(text[^2..], CultureInfo.InvariantCulture);
 
             // "130" is 1 h 30, 90 minutes; "175" is refused since 75 is not below 60. Seven digits
             // at most keeps the hours times 60 inside int.
-            if (text.Length > 7 || tens >= 60)
+            if (text.Length > 7 || minutes >= 60)
             {
                 return null;
             }
 
-            return int.Parse(text[..^2], CultureInfo.InvariantCulture) * 60 + tens;
+            return int.Parse(text[..^2], CultureInfo.InvariantCulture) * 60 + minutes;
         }
 
         int colon = text.IndexOf(':');
@@ -165,9 +165,9 @@ public static class TimeSplit
                 return null;
             }
 
-            int seconds;
+            int minutes;
 
-            if (!int.TryParse(tail, NumberStyles.None, CultureInfo.InvariantCulture, out seconds) || seconds >= 60)
+            if (!int.TryParse(tail, NumberStyles.None, CultureInfo.InvariantCulture, out minutes) || minutes >= 60)
             {
                 return null;
             }
@@ -178,7 +178,7 @@ public static class TimeSplit
                 return null;
             }
 
-            return hours * 60 + seconds;
+            return hours * 60 + minutes;
         }
 
         // A point: hours with a fraction, rounded to whole minutes.

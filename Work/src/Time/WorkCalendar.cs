@@ -60,9 +60,9 @@ public sealed class WorkCalendar
     public long AvailableMinutes(Period period, Contract? contract = null)
     {
         // Without a contract a day is 8 hours; hours become whole minutes, so 7.5 gives 450.
-        long hoursPerDay = (long)Math.Round((contract?.HoursPerDay ?? 8) * 60);
+        long minutesPerDay = (long)Math.Round((contract?.HoursPerDay ?? 8) * 60);
         int workingDays = period.Days().Count(day => !IsDayOff(day, contract));
         // Ten working days at 7.5 hours give 4500 minutes.
-        return workingDays * hoursPerDay;
+        return workingDays * minutesPerDay;
     }
 }
