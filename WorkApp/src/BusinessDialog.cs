@@ -23,8 +23,8 @@ internal sealed class BusinessDialog : AppForm
         }, 370, 66);
         var email = rows.Add("E-mail", Ui.NewText(text: s.BusinessEmail), 370);
         var phone = rows.Add("Phone", Ui.NewText(text: s.BusinessPhone), 200);
-        var label = rows.Add("Tax number is a", Ui.NewText(text: s.TaxNumberLabel), 140);
-        var tax = new TextBox { Text = s.TaxNumber, Location = new Point(label.Right + 8, label.Top), Width = 220 };
+        var taxLabel = rows.Add("Tax number is a", Ui.NewText(text: s.TaxNumberLabel), 140);
+        var tax = new TextBox { Text = s.TaxNumber, Location = new Point(taxLabel.Right + 8, taxLabel.Top), Width = 220 };
         Controls.Add(tax);
         rows.Note("GST/HST No. 123456789RT0001, VAT No. ...: printed under your address.");
         var prefix = rows.Add("Invoice numbers", Ui.NewText(text: s.InvoicePrefix), 80);
@@ -66,7 +66,7 @@ internal sealed class BusinessDialog : AppForm
                 BusinessAddress = address.Text.Replace("\r\n", "\n", StringComparison.Ordinal).Trim(),
                 BusinessEmail = email.Text.Trim(),
                 BusinessPhone = phone.Text.Trim(),
-                TaxNumberLabel = label.Text.Trim(),
+                TaxNumberLabel = taxLabel.Text.Trim(),
                 TaxNumber = tax.Text.Trim(),
                 InvoicePrefix = prefix.Text,
                 NextInvoiceNumber = (long)next.Value,

@@ -140,28 +140,28 @@ sealed class DayView : ScrollableControl
         Relayout();
     }
 
-    int Margin16 => Ui.Px(16);
+    int PageMargin => Ui.Px(16);
 
     /// <summary>
     /// The table's columns, shared by the measuring pass, the drawing pass and
     /// hit-testing, so they can never disagree. Widens with the page.
     /// </summary>
-    (int c2, int c3, int c4, int user, int c5, int c6, int right) Columns()
+    (int c2, int c3, int c4, int details, int c5, int c6, int right) Columns()
     {
-        int left = Margin16;
+        int left = PageMargin;
         // The table is never narrower than 500 scaled pixels. On a narrow window it runs past the
         // right edge instead of squashing the columns.
-        int right = Math.Max(ClientSize.Width - Margin16, left + Ui.Px(500));
+        int right = Math.Max(ClientSize.Width - PageMargin, left + Ui.Px(500));
         int c2 = left + Ui.Px(6);
         int c3 = c2 + Ui.Px(64);
         int c4 = c3 + Ui.Px(64);
-        int user = c4 + Ui.Px(ShowUsers ? 260 : 200);
-        int c5 = right - Ui.Px(26);
+        int details = c4 + Ui.Px(ShowUsers ? 260 : 200);
+        int remove = right - Ui.Px(26);
         // The hours column begins 60 px left of the remove column. It is returned in the c5 slot,
         // and the remove column in the c6 slot. Example at 100% scale, 1000 px wide: right = 984,
         // c6 = 958, c5 = 898.
-        int numbers = c5 - Ui.Px(60);
-        return (c2, c3, c4, user, numbers, c5, right);
+        int hours = remove - Ui.Px(60);
+        return (c2, c3, c4, details, hours, remove, right);
     }
 
     void Relayout()
@@ -176,7 +176,7 @@ sealed class DayView : ScrollableControl
 
         var c = Columns();
         // The details column keeps at least 80 px, so wrapping always has room for some text.
-        int descWidth = Math.Max(Ui.Px(80), c.c5 - c.user - Ui.Px(12));
+        int descWidth = Math.Max(Ui.Px(80), c.c5 - c.details - Ui.Px(12));
 
         var byDay = entries.GroupBy(e => e.WorkDate)
             .ToDictionary(g => g.Key, g =>
@@ -204,8 +204,8 @@ sealed class DayView : ScrollableControl
                 // Each row is its wrapped lines plus padding, and never less than 26 px. Example:
                 // 3 lines at a 16 px font height give 58 px. An invoiced row also holds the
                 // invoice's number that PaintTable draws one line down, under the hours.
-                int text = Math.Max(lines.Count * rowHeight, entry.InvoiceId is null ? 0 : rowHeight + smallFont.Height + 2);
-                int height = Math.Max(Ui.Px(26), text + Ui.Px(10));
+                int textHeight = Math.Max(lines.Count * rowHeight, entry.InvoiceId is null ? 0 : rowHeight + smallFont.Height + 2);
+                int height = Math.Max(Ui.Px(26), textHeight + Ui.Px(10));
                 rows.Add(new RowLayout(entry, rowTop, height, lines));
                 rowTop += height;
             }
@@ -303,7 +303,7 @@ sealed class DayView : ScrollableControl
             string? holiday = calendar.HolidayOn(day.Date);
             bool dayOff = calendar.IsDayOff(day.Date, contract);
             var band = new Rectangle(
-                Margin16 - Ui.Px(8), y, c.right - Margin16 + Ui.Px(16), day.Height - Ui.Px(6));
+                PageMargin - Ui.Px(8), y, c.right - PageMargin + Ui.Px(16), day.Height - Ui.Px(6));
             // Holiday colouring wins over day-off colouring, which wins over today's highlight.
             // Ordinary days get no band.
             var backColor = holiday is not null ? Ui.HolidayBand
@@ -318,9 +318,9 @@ sealed class DayView : ScrollableControl
 
             var dateColor = holiday is not null ? Ui.HolidayText : dayOff ? Ui.DayOff : Ui.Muted;
             string label = day.Date.ToString("dddd, MMMM d, yyyy", CultureInfo.CurrentCulture).ToUpper(CultureInfo.CurrentCulture);
-            TextRenderer.DrawText(g, label, dayFont, new Point(Margin16, y + Ui.Px(4)),
+            TextRenderer.DrawText(g, label, dayFont, new Point(PageMargin, y + Ui.Px(4)),
                 dateColor, TextFormatFlags.NoPadding);
-            int labelRight = Margin16 + TextRenderer.MeasureText(
+            int labelRight = PageMargin + TextRenderer.MeasureText(
                 g, label, dayFont, Size.Empty, TextFormatFlags.NoPadding).Width + Ui.Px(12);
             if (holiday is not null)
             {
@@ -358,7 +358,7 @@ sealed class DayView : ScrollableControl
 
     void PaintRuler(Graphics g, DayLayout day, int offset, int right)
     {
-        int left = Margin16, width = right - left;
+        int left = PageMargin, width = right - left;
         int rulerTop = day.RulerTop + offset;
         int track = rulerTop + TrackOffset;
 
@@ -370,8 +370,8 @@ sealed class DayView : ScrollableControl
             var color = projects.TryGetValue(row.Entry.ProjectId, out var p) ? Ui.Hex(p.Color) : Ui.Accent;
             // The bar spans the whole day, 1440 minutes. Example: with a 1440 px wide ruler, an
             // entry starting at minute 540 (09:00) begins 540 px from the left edge.
-            float x1 = left + width * row.Entry.StartMinute / 1440f;
-            float x2 = left + width * row.Entry.EndMinute / 1440f;
+            float x1 = left + width * row.Entry.StartMinute / (float)TimeSplit.DayMinutes;
+            float x2 = left + width * row.Entry.EndMinute / (float)TimeSplit.DayMinutes;
             using var brush = new SolidBrush(color);
             // Every entry gets at least 1 px, so zero-length or very short entries stay visible.
             g.FillRectangle(brush, x1, track, Math.Max(1, x2 - x1), TrackHeight);
@@ -398,18 +398,18 @@ sealed class DayView : ScrollableControl
         // This outline marks the selected entry on the ruler as well as in its table row.
         if (day.Rows.FirstOrDefault(r => r.Entry == SelectedEntry) is { } selected)
         {
-            float x1 = left + width * selected.Entry.StartMinute / 1440f;
-            float x2 = left + width * selected.Entry.EndMinute / 1440f;
+            float x1 = left + width * selected.Entry.StartMinute / (float)TimeSplit.DayMinutes;
+            float x2 = left + width * selected.Entry.EndMinute / (float)TimeSplit.DayMinutes;
             using var pen = new Pen(Ui.Text, Ui.Pxf(1.5f));
             g.DrawRectangle(pen, x1, track - 1, Math.Max(2, x2 - x1), TrackHeight + 1);
         }
     }
 
-    void PaintTable(Graphics g, DayLayout day, int offset, (int c2, int c3, int c4, int user, int c5, int c6, int right) c)
+    void PaintTable(Graphics g, DayLayout day, int offset, (int c2, int c3, int c4, int details, int c5, int c6, int right) c)
     {
         int y = day.TableTop + offset;
         foreach (var (label, x) in new[]
-            { ("Start", c.c2), ("End", c.c3), ("Project", c.c4), ("Details", c.user) })
+            { ("Start", c.c2), ("End", c.c3), ("Project", c.c4), ("Details", c.details) })
             TextRenderer.DrawText(g, label, headFont, new Point(x, y + Ui.Px(4)),
                 Ui.Muted, TextFormatFlags.NoPadding);
         // The hours column's heading, right-aligned over its figures.
@@ -418,7 +418,7 @@ sealed class DayView : ScrollableControl
             Ui.Muted, TextFormatFlags.NoPadding | TextFormatFlags.Right);
 
         using var rule = new Pen(Ui.Border);
-        g.DrawLine(rule, Margin16, y + Ui.Px(22), c.right, y + Ui.Px(22));
+        g.DrawLine(rule, PageMargin, y + Ui.Px(22), c.right, y + Ui.Px(22));
 
         if (day.Rows.Count == 0)
         {
@@ -432,7 +432,7 @@ sealed class DayView : ScrollableControl
             int rowTop = row.Top + offset;
             if (row.Entry == SelectedEntry)
                 using (var brush = new SolidBrush(Ui.Selected))
-                    g.FillRectangle(brush, Margin16, rowTop, c.right - Margin16, row.Height);
+                    g.FillRectangle(brush, PageMargin, rowTop, c.right - PageMargin, row.Height);
 
             int textY = rowTop + Ui.Px(5);
             var entry = row.Entry;
@@ -449,12 +449,12 @@ sealed class DayView : ScrollableControl
             if (ShowUsers && userNames.TryGetValue(entry.UserId, out var person))
                 who += "  ·  " + person;
             TextRenderer.DrawText(g, who, rowFont,
-                new Rectangle(c.c4 + Ui.Px(14), textY, c.user - c.c4 - Ui.Px(20), rowFont.Height),
+                new Rectangle(c.c4 + Ui.Px(14), textY, c.details - c.c4 - Ui.Px(20), rowFont.Height),
                 Ui.Text, TextFormatFlags.NoPadding | TextFormatFlags.EndEllipsis);
 
             for (int i = 0; i < row.Lines.Count; i++)
                 TextRenderer.DrawText(g, row.Lines[i], rowFont,
-                    new Point(c.user, textY + i * rowFont.Height), Ui.Text, TextFormatFlags.NoPadding);
+                    new Point(c.details, textY + i * rowFont.Height), Ui.Text, TextFormatFlags.NoPadding);
 
             // The hours alone, right-aligned.
             TextRenderer.DrawText(g, TimeSplit.Hours(entry.Minutes), rowFont,
@@ -477,7 +477,7 @@ sealed class DayView : ScrollableControl
                     new Rectangle(c.c5 - Ui.Px(40), textY + rowFont.Height, c.c6 - c.c5 + Ui.Px(34), smallFont.Height + 2),
                     Ui.Muted, TextFormatFlags.NoPadding | TextFormatFlags.Right);
 
-            g.DrawLine(rule, Margin16, rowTop + row.Height - 1, c.right, rowTop + row.Height - 1);
+            g.DrawLine(rule, PageMargin, rowTop + row.Height - 1, c.right, rowTop + row.Height - 1);
         }
     }
 
@@ -533,11 +533,11 @@ sealed class DayView : ScrollableControl
         if (day is null || y < day.RulerTop + TrackOffset - Ui.Px(4)
             || y > day.RulerTop + TrackOffset + TrackHeight + Ui.Px(4))
             return null;
-        int left = Margin16, width = Columns().right - left;
+        int left = PageMargin, width = Columns().right - left;
         // This is the inverse of the ruler mapping. Example: 720 px into a 1440 px ruler is minute
         // 720. The 5-minute slack lets very short bars be hit. Where spans overlap, the
         // earliest-starting entry wins.
-        float minute = (x - left) * 1440f / width;
+        float minute = (x - left) * (float)TimeSplit.DayMinutes / width;
         return day.Rows.FirstOrDefault(r =>
             minute >= r.Entry.StartMinute - 5 && minute <= r.Entry.EndMinute + 5);
     }

@@ -48,8 +48,8 @@ internal sealed class InvoicePreviewWindow : AppForm
         Controls.Add(buttons);
         CancelButton = close;
         Ui.EndInit(this);
-        (float pageWidth, float pageHeight) page = template.Page;
-        var canvas = new ScreenCanvas(page.pageWidth, page.pageHeight, template.PdfFont);
+        var (pageWidth, pageHeight) = template.Page;
+        var canvas = new ScreenCanvas(pageWidth, pageHeight, template.PdfFont);
         // Drawn once when the window opens; later changes to the invoice are not reflected in this
         // preview.
         InvoicePdf.Draw(canvas, invoice, data, template);

@@ -357,16 +357,12 @@ internal sealed class InvoicesWindow : ListWindow<Invoice>
 
         Contract? contract = _contracts.GetValueOrDefault(invoice.ContractId);
         using InvoiceMailDialog dialog = new(invoice, contract, settings, FileName(invoice), smtp.Bcc);
-        System.Windows.Forms.TextBox to = dialog.To;
-        System.Windows.Forms.TextBox subject = dialog.Subject;
-        System.Windows.Forms.TextBox body = dialog.Body;
-        System.Windows.Forms.CheckBox picture = dialog.Picture;
         System.Windows.Forms.Button ok = dialog.Send;
         // The Send button sends from inside the open dialog, so a failed send keeps it open with
         // the typed address and wording intact. Only success sets DialogResult, which closes it.
         ok.Click += async (_, _) =>
         {
-            string[] recipients = to.Text.Split([',', ';']).Select(r => r.Trim()).Where(r => r.Length > 0).ToArray();
+            string[] recipients = dialog.To.Text.Split([',', ';']).Select(r => r.Trim()).Where(r => r.Length > 0).ToArray();
             if (recipients.Length == 0 || recipients.Any(r => !r.Contains('@')))
             {
                 Dialogs.Warn(dialog, "Write the address the invoice goes to.");
@@ -380,14 +376,14 @@ internal sealed class InvoicesWindow : ListWindow<Invoice>
             bool sent = await Dialogs.Try(dialog, async () =>
             {
                 List<Attachment> attachments = [new Attachment(FileName(invoice), "application/pdf", Pdf(invoice))];
-                if (picture.Checked)
+                if (dialog.Picture.Checked)
                 {
                     (System.Drawing.Bitmap Picture, IReadOnlyList<int> Pages) made = await PeriodPicture.RenderAsync(_store, contract, PeriodOf(invoice), Ui.Px(1100), _settings().ShowAvailable);
                     using System.Drawing.Bitmap kept = made.Picture;
                     attachments.Add(new Attachment(System.IO.Path.GetFileNameWithoutExtension(FileName(invoice)) + " time.pdf", "application/pdf", PeriodPicture.Pdf(kept, made.Pages)));
                 }
 
-                await SmtpSender.SendAsync(smtp, new OutgoingMail(recipients, subject.Text, body.Text, attachments));
+                await SmtpSender.SendAsync(smtp, new OutgoingMail(recipients, dialog.Subject.Text, dialog.Body.Text, attachments));
             });
             dialog.UseWaitCursor = false;
             ok.Enabled = true;

@@ -9,7 +9,7 @@ abstract class ListWindow<T> : AppForm where T : class
     /// The first flag marks buttons that stay disabled until exactly one row is selected; the
     /// second is false for a button never enabled (the user lacks the right), shown or hidden.
     /// </summary>
-    readonly List<(Button, bool, bool)> _buttons = [];   // the buttons along the right, and if one wants a row selected
+    readonly List<(Button Button, bool NeedsRow, bool Allowed)> _buttons = [];   // the buttons along the right, and if one wants a row selected
     int _buttonY = 12;
     List<T> _items = [];
 
@@ -38,7 +38,7 @@ abstract class ListWindow<T> : AppForm where T : class
         {
             // A double-click or Enter runs the first enabled button that needs a row, in the order
             // the buttons were added.
-            var first = _buttons.FirstOrDefault(b => b.Item2 && b.Item1.Enabled).Item1;
+            var first = _buttons.FirstOrDefault(b => b.NeedsRow && b.Button.Enabled).Button;
             if (first is not null)
             {
                 await Run(first);
@@ -48,7 +48,7 @@ abstract class ListWindow<T> : AppForm where T : class
         {
             if (e.KeyCode == Keys.Enter)
             {
-                var first = _buttons.FirstOrDefault(b => b.Item2 && b.Item1.Enabled).Item1;
+                var first = _buttons.FirstOrDefault(b => b.NeedsRow && b.Button.Enabled).Button;
                 if (first is not null)
                 {
                     // Marked as handled only when a button actually runs, so Enter still reaches

@@ -128,11 +128,10 @@ sealed class NewInvoiceDialog : AppForm
             period = Periods.Previous(Contract.Schedule, period, anchor);
         }
         var choices = _period.Items.Cast<PeriodChoice>().ToList();
-        // The cast to object lets the three lookups share one type. With no periods the selection
-        // becomes null, and PreviewAsync then returns without drafting.
+        // With no periods the selection becomes null, and PreviewAsync then returns without drafting.
         _period.SelectedItem = choices.FirstOrDefault(c => c.Period == shown)
             ?? choices.FirstOrDefault(c => c.Period.End < today)
-            ?? (object?)choices.FirstOrDefault();
+            ?? choices.FirstOrDefault();
     }
 
     async Task PreviewAsync()

@@ -31,7 +31,7 @@ internal static class PeriodPicture
         var holidays = await store.HolidaysAsync(null);
         var users = (store.Can("users.manage") ? await store.UsersAsync() : new[] { store.CurrentUser })
             .ToDictionary(u => u.Id, u => u.Name);
-        var contracts = contract is null ? await store.ContractsAsync() : (IReadOnlyList<Contract>)new[]
+        var contracts = contract is null ? await store.ContractsAsync() : new[]
         {
             contract,
         };
@@ -150,7 +150,7 @@ internal static class PeriodPicture
     /// </summary>
     public static byte[] Pdf(Bitmap picture, IReadOnlyList<int> breaks)
     {
-        var doc = new PdfDocument(612, 792, PdfFont.Helvetica);
+        var doc = new PdfDocument(PdfDocument.LetterWidth, PdfDocument.LetterHeight, PdfFont.Helvetica);
         const int margin = 30;
         // Letter is 612 by 792 points; with 30 point margins, a 1104 pixel wide picture gives a
         // scale of 0.5, so each page takes up to 1464 pixel rows.

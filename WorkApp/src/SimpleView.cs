@@ -84,7 +84,7 @@ sealed partial class SimpleView : Panel {
             Resizable = DataGridViewTriState.False,
             DefaultCellStyle = new() { Alignment = DataGridViewContentAlignment.MiddleCenter, ForeColor = Ui.Muted },
         });
-        _grid.Columns[6].DefaultCellStyle.Font = new("Segoe UI", 9, FontStyle.Bold);
+        _grid.Columns[TotalColumn].DefaultCellStyle.Font = new("Segoe UI", 9, FontStyle.Bold);
         _grid.Columns[WhoColumn].Visible = _grid.Columns[ContractColumn].Visible = false;
         foreach (DataGridViewColumn column in _grid.Columns)
             column.HeaderCell.Style.Alignment = column.DefaultCellStyle.Alignment;
@@ -573,12 +573,12 @@ sealed partial class SimpleView : Panel {
             var customer = contracts.GetValueOrDefault(item.ContractId);
             // Each line shows amounts in its own contract's currency, but the summary total uses
             // the currency passed in.
-            string cents = customer?.Currency ?? currency;
+            string lineCurrency = customer?.Currency ?? currency;
             string name = showContracts && customer != null ? item.Name + " - " + customer.Name : item.Name;
-            string amounts = Money.Format(item.RateCents, cents) + (item.IsFixed ? "" : "/h");
+            string rateText = Money.Format(item.RateCents, lineCurrency) + (item.IsFixed ? "" : "/h");
             string volume = item.IsFixed ? item.Quantity.ToString("0.####", CultureInfo.InvariantCulture) : TimeSplit.Duration(item.Minutes);
-            Row(y, body, color, userNames?.GetValueOrDefault(item.UserId) ?? "", name, volume, amounts,
-                Money.Format(item.AmountCents, cents), bold);
+            Row(y, body, color, userNames?.GetValueOrDefault(item.UserId) ?? "", name, volume, rateText,
+                Money.Format(item.AmountCents, lineCurrency), bold);
             y += rowHeight;
             g.DrawLine(rule, pad, y - 1, width - pad, y - 1);
         }

@@ -188,14 +188,14 @@ internal sealed class BarChart : ScrollableControl {
 		var y=Head;
 		foreach(var bar in _bars) {
 			TextRenderer.DrawText(g,bar.Name,font,new Rectangle(Ui.Px(16),y,labelWidth-Ui.Px(10),RowHeight),Ui.Text,TextFormatFlags.PreserveGraphicsTranslateTransform|TextFormatFlags.EndEllipsis|TextFormatFlags.VerticalCenter|TextFormatFlags.Right);
-			var width2=(float)(barSpace*bar.Minutes/(double)longest);
+			var barLength=(float)(barSpace*bar.Minutes/(double)longest);
 			// At least 2 pixels wide, so a group with almost no time still shows its colour.
-			using(var brush=new SolidBrush(Ui.Hex(bar.Color))) g.FillRectangle(brush,barBase,y+Ui.Px(6),Math.Max(2,width2),RowHeight-Ui.Px(12));
+			using(var brush=new SolidBrush(Ui.Hex(bar.Color))) g.FillRectangle(brush,barBase,y+Ui.Px(6),Math.Max(2,barLength),RowHeight-Ui.Px(12));
 			// Guarded, because all bars may be zero minutes.
 			var share=minutes==0?0:bar.Minutes*100.0/minutes;
 			var detail=$"{TimeSplit.Duration(bar.Minutes)} h  ({share:0}%)";
 			// The figures start 6 pixels right of the bar's end.
-			var at=new Point(barBase+(int)width2+Ui.Px(6),y+Ui.Px(7));
+			var at=new Point(barBase+(int)barLength+Ui.Px(6),y+Ui.Px(7));
 			// Painted over a rectangle of the window's own colour first, because these figures sit on top of the grid lines.
 			using(var backing=new SolidBrush(Ui.Window)) g.FillRectangle(backing,new Rectangle(at,TextRenderer.MeasureText(g,detail,font,Size.Empty,TextFormatFlags.PreserveGraphicsTranslateTransform)));
 			TextRenderer.DrawText(g,detail,font,at,Ui.Muted,TextFormatFlags.PreserveGraphicsTranslateTransform);

@@ -7,16 +7,16 @@ namespace Work.App;
 /// <summary>What Work shows in its About window: the license, the update preferences and the documents.</summary>
 internal sealed class WorkAbout : IAboutHost
 {
-    private readonly MainForm lk;
+    private readonly MainForm _main;
 
     /// <summary>The prefix of Work's activation keys.</summary>
     public const string KeyPrefix = "WRK-";
 
     public WorkAbout(MainForm main)
     {
-        lk = main;
+        _main = main;
         Version = WorkLicensing.Version;
-        Details = "Data folder: " + lk.DataDirectory;
+        Details = "Data folder: " + _main.DataDirectory;
         // The notice text is built each time the document is asked for, not when the window is
         // created.
         Documents = [new AboutDocument("Third-party notices", static () => LicenseAgreement.ThirdParty.ToPlainText(88))];
@@ -42,7 +42,7 @@ internal sealed class WorkAbout : IAboutHost
     /// <inheritdoc />
     public AboutLicense License()
     {
-        LicenseManager manager = lk.License;
+        LicenseManager manager = _main.License;
         AppLicense current = manager.Current;
         WorkEntitlements features = current.Entitlements;
         LicensePayload? payload = current.Signed;
@@ -78,19 +78,19 @@ internal sealed class WorkAbout : IAboutHost
     /// <inheritdoc />
     public bool ChangeKey(IWin32Window owner)
     {
-        using ActivationWindow window = Activation(lk.License, first: false);
+        using ActivationWindow window = Activation(_main.License, first: false);
         return window.ShowDialog(owner) == DialogResult.OK;
     }
 
     /// <inheritdoc />
     public async Task<string> CheckLicenseAsync()
     {
-        bool had = lk.License.Current.Licensed;
+        bool had = _main.License.Current.Licensed;
         // Rethrows with the same code, adding any advice for that code to the message.
-        try { await lk.License.RefreshAsync(); }
+        try { await _main.License.RefreshAsync(); }
         catch (LicenseException ex) { throw new LicenseException(ex.Code, Words(ex)); }
-        return !had && !lk.License.Current.Licensed ? "No license is activated on this computer: there is nothing to check."
-            : lk.License.Current.Valid ? "The license was renewed." : "The license server no longer licenses this computer: the free license applies.";
+        return !had && !_main.License.Current.Licensed ? "No license is activated on this computer: there is nothing to check."
+            : _main.License.Current.Valid ? "The license was renewed." : "The license server no longer licenses this computer: the free license applies.";
     }
 
     /// <inheritdoc />
@@ -99,8 +99,8 @@ internal sealed class WorkAbout : IAboutHost
     /// <inheritdoc />
     public async Task<string> DeactivateAsync()
     {
-        bool had = lk.License.Current.Licensed;
-        try { await lk.License.DeactivateAsync(); }
+        bool had = _main.License.Current.Licensed;
+        try { await _main.License.DeactivateAsync(); }
         catch (LicenseException ex) { throw new LicenseException(ex.Code, Words(ex)); }
         if (!had) return "No license is activated on this computer: there is nothing to give back.";
         return "The license was given back. The next start asks for a license.";
@@ -109,8 +109,8 @@ internal sealed class WorkAbout : IAboutHost
     /// <inheritdoc />
     public bool AutomaticUpdates
     {
-        get => lk.AutomaticUpdates;
-        set => lk.AutomaticUpdates = value;
+        get => _main.AutomaticUpdates;
+        set => _main.AutomaticUpdates = value;
     }
 
     /// <inheritdoc />
@@ -120,8 +120,8 @@ internal sealed class WorkAbout : IAboutHost
         {
             // A staged update wins over the note about the last update, and that note is hidden
             // while updates are stalled.
-            if (lk.Updates.Installed is { } staged) return "Version " + staged + " is installed and starts with the next launch.";
-            return lk.Updates.UpdatedFrom is { } previous && !lk.Updates.Stalled
+            if (_main.Updates.Installed is { } staged) return "Version " + staged + " is installed and starts with the next launch.";
+            return _main.Updates.UpdatedFrom is { } previous && !_main.Updates.Stalled
                 ? $"Updated to version {WorkLicensing.Version} (from {previous})."
                 : null;
         }
@@ -131,7 +131,7 @@ internal sealed class WorkAbout : IAboutHost
     public async Task<string> CheckForUpdatesAsync(IWin32Window owner)
     {
         // The updater's answers are written to follow a colon in the log: shown alone, they start a sentence.
-        string answer = await lk.CheckForUpdatesAsync(owner);
+        string answer = await _main.CheckForUpdatesAsync(owner);
         return answer.Length == 0 ? answer : char.ToUpperInvariant(answer[0]) + answer[1..];
     }
 
