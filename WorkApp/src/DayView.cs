@@ -146,22 +146,21 @@ sealed class DayView : ScrollableControl
     /// The table's columns, shared by the measuring pass, the drawing pass and
     /// hit-testing, so they can never disagree. Widens with the page.
     /// </summary>
-    (int c2, int c3, int c4, int details, int c5, int c6, int right) Columns()
+    (int start, int end, int project, int details, int hours, int remove, int right) Columns()
     {
         int left = PageMargin;
         // The table is never narrower than 500 scaled pixels. On a narrow window it runs past the
         // right edge instead of squashing the columns.
         int right = Math.Max(ClientSize.Width - PageMargin, left + Ui.Px(500));
-        int c2 = left + Ui.Px(6);
-        int c3 = c2 + Ui.Px(64);
-        int c4 = c3 + Ui.Px(64);
-        int details = c4 + Ui.Px(ShowUsers ? 260 : 200);
+        int start = left + Ui.Px(6);
+        int end = start + Ui.Px(64);
+        int project = end + Ui.Px(64);
+        int details = project + Ui.Px(ShowUsers ? 260 : 200);
         int remove = right - Ui.Px(26);
-        // The hours column begins 60 px left of the remove column. It is returned in the c5 slot,
-        // and the remove column in the c6 slot. Example at 100% scale, 1000 px wide: right = 984,
-        // c6 = 958, c5 = 898.
+        // The hours column begins 60 px left of the remove column. Example at 100% scale, 1000 px
+        // wide: right = 984, remove = 958, hours = 898.
         int hours = remove - Ui.Px(60);
-        return (c2, c3, c4, details, hours, remove, right);
+        return (start, end, project, details, hours, remove, right);
     }
 
     void Relayout()
@@ -176,7 +175,7 @@ sealed class DayView : ScrollableControl
 
         var c = Columns();
         // The details column keeps at least 80 px, so wrapping always has room for some text.
-        int descWidth = Math.Max(Ui.Px(80), c.c5 - c.details - Ui.Px(12));
+        int descWidth = Math.Max(Ui.Px(80), c.hours - c.details - Ui.Px(12));
 
         var byDay = entries.GroupBy(e => e.WorkDate)
             .ToDictionary(g => g.Key, g =>
@@ -345,7 +344,7 @@ sealed class DayView : ScrollableControl
             long total = day.Rows.Sum(r => r.Entry.Minutes);
             if (total > 0)
                 TextRenderer.DrawText(g, TimeSplit.Duration(total), boldRowFont,
-                    new Rectangle(c.c5 - Ui.Px(40), y + Ui.Px(8), c.right - c.c5 + Ui.Px(40), Ui.Px(20)),
+                    new Rectangle(c.hours - Ui.Px(40), y + Ui.Px(8), c.right - c.hours + Ui.Px(40), Ui.Px(20)),
                     Ui.Text, TextFormatFlags.NoPadding | TextFormatFlags.Right);
 
             PaintRuler(g, day, offset, c.right);
@@ -405,16 +404,16 @@ sealed class DayView : ScrollableControl
         }
     }
 
-    void PaintTable(Graphics g, DayLayout day, int offset, (int c2, int c3, int c4, int details, int c5, int c6, int right) c)
+    void PaintTable(Graphics g, DayLayout day, int offset, (int start, int end, int project, int details, int hours, int remove, int right) c)
     {
         int y = day.TableTop + offset;
         foreach (var (label, x) in new[]
-            { ("Start", c.c2), ("End", c.c3), ("Project", c.c4), ("Details", c.details) })
+            { ("Start", c.start), ("End", c.end), ("Project", c.project), ("Details", c.details) })
             TextRenderer.DrawText(g, label, headFont, new Point(x, y + Ui.Px(4)),
                 Ui.Muted, TextFormatFlags.NoPadding);
         // The hours column's heading, right-aligned over its figures.
         TextRenderer.DrawText(g, "Hours", headFont,
-            new Rectangle(c.c5, y + Ui.Px(4), c.c6 - c.c5 - Ui.Px(6), Ui.Px(16)),
+            new Rectangle(c.hours, y + Ui.Px(4), c.remove - c.hours - Ui.Px(6), Ui.Px(16)),
             Ui.Muted, TextFormatFlags.NoPadding | TextFormatFlags.Right);
 
         using var rule = new Pen(Ui.Border);
@@ -423,7 +422,7 @@ sealed class DayView : ScrollableControl
         if (day.Rows.Count == 0)
         {
             TextRenderer.DrawText(g, "No time logged on this day.", rowFont,
-                new Point(c.c2, y + Ui.Px(29)), Ui.Muted, TextFormatFlags.NoPadding);
+                new Point(c.start, y + Ui.Px(29)), Ui.Muted, TextFormatFlags.NoPadding);
             return;
         }
 
@@ -438,18 +437,18 @@ sealed class DayView : ScrollableControl
             var entry = row.Entry;
 
             TextRenderer.DrawText(g, TimeSplit.Clock(entry.StartMinute), rowFont,
-                new Point(c.c2, textY), Ui.Text, TextFormatFlags.NoPadding);
+                new Point(c.start, textY), Ui.Text, TextFormatFlags.NoPadding);
             TextRenderer.DrawText(g, TimeSplit.Clock(entry.EndMinute), rowFont,
-                new Point(c.c3, textY), Ui.Text, TextFormatFlags.NoPadding);
+                new Point(c.end, textY), Ui.Text, TextFormatFlags.NoPadding);
 
             var project = projects.GetValueOrDefault(entry.ProjectId);
             using (var brush = new SolidBrush(project is not null ? Ui.Hex(project.Color) : Ui.Muted))
-                g.FillEllipse(brush, c.c4, textY + Ui.Px(4), Ui.Px(8), Ui.Px(8));
+                g.FillEllipse(brush, c.project, textY + Ui.Px(4), Ui.Px(8), Ui.Px(8));
             string who = project?.Name ?? "(project removed)";
             if (ShowUsers && userNames.TryGetValue(entry.UserId, out var person))
                 who += "  ·  " + person;
             TextRenderer.DrawText(g, who, rowFont,
-                new Rectangle(c.c4 + Ui.Px(14), textY, c.details - c.c4 - Ui.Px(20), rowFont.Height),
+                new Rectangle(c.project + Ui.Px(14), textY, c.details - c.project - Ui.Px(20), rowFont.Height),
                 Ui.Text, TextFormatFlags.NoPadding | TextFormatFlags.EndEllipsis);
 
             for (int i = 0; i < row.Lines.Count; i++)
@@ -458,7 +457,7 @@ sealed class DayView : ScrollableControl
 
             // The hours alone, right-aligned.
             TextRenderer.DrawText(g, TimeSplit.Hours(entry.Minutes), rowFont,
-                new Rectangle(c.c5, textY, c.c6 - c.c5 - Ui.Px(6), rowFont.Height),
+                new Rectangle(c.hours, textY, c.remove - c.hours - Ui.Px(6), rowFont.Height),
                 Ui.Text, TextFormatFlags.NoPadding | TextFormatFlags.Right);
 
             // Printed views carry no per-row controls — nothing to hover or click.
@@ -467,14 +466,14 @@ sealed class DayView : ScrollableControl
                 // The in-grid remove control, on every row not yet invoiced;
                 // it turns to the warning colour under the mouse.
                 if (entry.InvoiceId is null)
-                    TextRenderer.DrawText(g, "✕", rowFont, RemoveBox(row, offset, c.c6, c.right),
+                    TextRenderer.DrawText(g, "✕", rowFont, RemoveBox(row, offset, c.remove, c.right),
                         entry == hoverRemove ? Ui.Bad : Ui.Muted,
                         TextFormatFlags.NoPadding | TextFormatFlags.HorizontalCenter);
             }
             // Under the hours: the invoice's number, or "invoiced".
             if (entry.InvoiceId is { } invoiceId)
                 TextRenderer.DrawText(g, invoiceNumbers.GetValueOrDefault(invoiceId, "invoiced"), smallFont,
-                    new Rectangle(c.c5 - Ui.Px(40), textY + rowFont.Height, c.c6 - c.c5 + Ui.Px(34), smallFont.Height + 2),
+                    new Rectangle(c.hours - Ui.Px(40), textY + rowFont.Height, c.remove - c.hours + Ui.Px(34), smallFont.Height + 2),
                     Ui.Muted, TextFormatFlags.NoPadding | TextFormatFlags.Right);
 
             g.DrawLine(rule, PageMargin, rowTop + row.Height - 1, c.right, rowTop + row.Height - 1);
@@ -495,7 +494,7 @@ sealed class DayView : ScrollableControl
         if (row is null || row.Entry.InvoiceId is not null) return null;
         // The box is built with the live scroll offset, so it lines up with where the control was
         // painted.
-        return RemoveBox(row, AutoScrollPosition.Y, Columns().c6, Columns().right).Contains(point)
+        return RemoveBox(row, AutoScrollPosition.Y, Columns().remove, Columns().right).Contains(point)
             ? row.Entry : null;
     }
 

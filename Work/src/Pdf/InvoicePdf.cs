@@ -404,11 +404,11 @@ public static class InvoicePdf
             {
                 // The taxable base is printed only when it differs from the subtotal, as in "VAT
                 // (20%) on …".
-                var base_ = tax.TaxableCents is { } taxable && taxable != data.SubtotalCents
+                var taxableBase = tax.TaxableCents is { } taxable && taxable != data.SubtotalCents
                     ? " on " + Money.Format(taxable, data.Currency) : "";
                 // The percent keeps up to three decimals in invariant culture, e.g. 7.125 stays
                 // "7.125" and 20 prints as "20".
-                Row(ref y, $"{tax.Name} ({tax.Percent.ToString("0.###", CultureInfo.InvariantCulture)}%){base_}", Money.Format(tax.AmountCents, data.Currency), total: false);
+                Row(ref y, $"{tax.Name} ({tax.Percent.ToString("0.###", CultureInfo.InvariantCulture)}%){taxableBase}", Money.Format(tax.AmountCents, data.Currency), total: false);
             }
             y += 2;
             pdf.Line(_right - S(220), y, _right, y, 0.75f, _rule);

@@ -343,12 +343,12 @@ public sealed class PdfDocument : IPageCanvas
             {
                 byte filter = raw[row * (rowBytes + 1)];
                 var line = raw.AsSpan(row * (rowBytes + 1) + 1, rowBytes);
-                var out_ = pixels.AsSpan(row * rowBytes, rowBytes);
+                var current = pixels.AsSpan(row * rowBytes, rowBytes);
                 var above = row == 0 ? new byte[rowBytes] : pixels.AsSpan((row - 1) * rowBytes, rowBytes);
                 for (int i = 0; i < rowBytes; i++)
                 {
-                    int left = i >= perPixel ? out_[i - perPixel] : 0, up = above[i], upLeft = i >= perPixel ? above[i - perPixel] : 0;
-                    out_[i] = (byte)(line[i] + filter switch
+                    int left = i >= perPixel ? current[i - perPixel] : 0, up = above[i], upLeft = i >= perPixel ? above[i - perPixel] : 0;
+                    current[i] = (byte)(line[i] + filter switch
                     {
                         1 => left, 2 => up, 3 => (left + up) / 2,
                         4 => Paeth(left, up, upLeft), _ => 0,
